@@ -185,7 +185,7 @@ namespace SELTANIA.Vision.Datamatrix
                 DatamatrixData[] data = read(rimg);
                 if (data != null) {
                     for (int i = 0; i < data.GetLength(0); i++) {
-                        System.Console.WriteLine("Found " + data[i]);
+                        System.Console.WriteLine("Found " + data[i].toString());
                     }
                 }
                 else
@@ -811,7 +811,7 @@ namespace SELTANIA.Vision.Datamatrix
 					
 					Line lastLine = arrayLines1[v[PEAK]];
 					Line lastLine3 = arrayLines1[v[VALLEY]];
-					Line lastLine2 = arrayLines2[h[PEAK]];
+					lastLine2 = arrayLines2[h[PEAK]];
 					Line lastLine4 = arrayLines2[h[VALLEY]];
 					
 					

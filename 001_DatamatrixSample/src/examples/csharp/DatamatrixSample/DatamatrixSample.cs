@@ -6,7 +6,7 @@ using SELTANIA.Vision.Datamatrix;
 
 public class DatamatrixSample {
     private String[] testSet = { "dm.png", "dm2.png", "dm3.png", "dm4.png", "dm5.png", "dm6.png", "d1.png", "d2.png", "d3.png", "d4.png", "d5.png", "i7.png", "i6.png" };
-    private String dir = "images\\";
+    private String dir = "images/";
     [STAThread]
     public static void Main(string[] args)
     {

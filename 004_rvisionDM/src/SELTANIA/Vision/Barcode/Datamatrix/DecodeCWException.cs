@@ -1,0 +1,11 @@
+using System;
+
+namespace SELTANIA.Vision.Barcode.Datamatrix
+{
+    public class DecodeCWException : Exception
+    {
+        public DecodeCWException(string message) : base(message)
+        {
+        }
+    }
+}

@@ -1,0 +1,9 @@
+using System;
+
+namespace SELTANIA.Vision.Progress.core
+{
+    public interface IProgressListener
+    {
+        void onProgress(double percent, string message);
+    }
+}
