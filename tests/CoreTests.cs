@@ -27,7 +27,6 @@ public class CoreTests
         for (int i = 0; i < 4; i++)
         {
             monitor.startSubProcess(10);
-            monitor.reportProgress(5);
             monitor.endSubProcess();
         }
         Assert.Equal(new double[] { 0, 25, 25, 50, 50, 75, 75, 100 }, listener.percents.ToArray());

@@ -9,7 +9,8 @@ namespace SELTANIA.Vision.Barcode.Datamatrix
     */
     public class DatamatrixDecoder
     {
-        public static int SIZE = 0, ROWDATA = 1, COLDATA = 2, REGIONS = 3, DATACW = 4, ECCCW = 5, BLOCKS = 6;
+        public static int ROWDATA = 1, COLDATA = 2, REGIONS = 3;
+        private static int SIZE = 0, DATACW = 4, ECCCW = 5, BLOCKS = 6;
 
         // One row per ECC 200 square symbol: size, data region rows and columns, regions, data and ECC codewords, blocks
         public static int[][] configuration = new int[][] {
