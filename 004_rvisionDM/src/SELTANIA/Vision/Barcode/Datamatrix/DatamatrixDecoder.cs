@@ -83,7 +83,7 @@ namespace SELTANIA.Vision.Barcode.Datamatrix
                 for (int c = 0; c < ncol; c++)
                 {
                     int v = placement[r, c];
-                    if (v >= 10 && matrix[r, c] != 0 && v / 10 <= total)
+                    if (v >= 10 && matrix[r, c] != 0)
                         codewords[v / 10 - 1] |= 1 << (8 - v % 10);
                 }
 
