@@ -94,11 +94,7 @@ public class ReaderTests
         string dir = Path.Combine(Path.GetTempPath(), "seltania-main-test");
         Directory.CreateDirectory(dir);
         File.Copy(Path.Combine(TestImages.SampleDir, "images", "dm2.png"), Path.Combine(dir, "c:\\a\\dmg30.png"), true);
-        string old = Directory.GetCurrentDirectory();
-        Directory.SetCurrentDirectory(dir);
-        string output;
-        try { output = TestImages.captureOutput(() => DatamatrixReader.main(new string[0])); }
-        finally { Directory.SetCurrentDirectory(old); }
+        string output = TestImages.captureOutputIn(dir, () => DatamatrixReader.main(new string[0]));
         Assert.Contains("Found Value (int): ", output);
         Assert.Contains("llo World\n", output);
     }

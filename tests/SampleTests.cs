@@ -7,10 +7,7 @@ public class SampleTests
 {
     private static string runFrom(string dir, string[] args)
     {
-        string old = Directory.GetCurrentDirectory();
-        Directory.SetCurrentDirectory(dir);
-        try { return TestImages.captureOutput(() => DatamatrixSample.Main(args)); }
-        finally { Directory.SetCurrentDirectory(old); }
+        return TestImages.captureOutputIn(dir, () => DatamatrixSample.Main(args));
     }
 
     [Fact]

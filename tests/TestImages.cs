@@ -31,6 +31,14 @@ public static class TestImages
             Assert.Equal(expected[i], data.getValue()[i]);
     }
 
+    public static string captureOutputIn(string dir, Action action)
+    {
+        string old = Directory.GetCurrentDirectory();
+        Directory.SetCurrentDirectory(dir);
+        try { return captureOutput(action); }
+        finally { Directory.SetCurrentDirectory(old); }
+    }
+
     public static string captureOutput(Action action)
     {
         TextWriter old = Console.Out;

@@ -10,6 +10,7 @@ namespace SELTANIA.Vision.Recognition
     {
         private Line line;
         private double step;
+        private double length;
         private int count = 0;
 
         public static LineWalker Create(Line line)
@@ -22,13 +23,14 @@ namespace SELTANIA.Vision.Recognition
             LineWalker w = new LineWalker();
             w.line = line;
             w.step = step;
+            w.length = line.getLength();
             return w;
         }
 
         /** The start point first, then one step further each call; null past the end of the walk. */
         public RPoint getNextPoint()
         {
-            if (count > line.getLength())
+            if (count > length)
                 return null;
             if (count++ == 0)
                 return new RPoint(line.x1, line.y1);
