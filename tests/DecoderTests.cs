@@ -21,12 +21,17 @@ public class DecoderTests
     {
         int[] codewords = { 66, 67, 142, 232, 235, 34, 236, 129, 206 };
         Assert.Equal("AB12<FNC1>\u00a1<MACRO5>", decode(codewords, new string[18]));
+        // structured append: sequence indicator (1 of 2) and two file id codewords; ECI 3 in one codeword
+        Assert.Equal("<STRUCTURED_APPEND: \u000f*+>A", decode(new int[] { 233, 15, 42, 43, 66 }, new string[10]));
+        Assert.Equal("<ECI: \u0004>AB", decode(new int[] { 241, 4, 66, 67 }, new string[8]));
     }
 
     [Theory]
     // data codewords of dmtxwrite -e c, -e t and -e 8
     [InlineData(new int[] { 230, 101, 69, 23, 251, 254, 89, 85 }, "C40 TEXT")]
+    [InlineData(new int[] { 230, 89, 217, 58, 210, 115, 141, 73 }, "AB\tCDEFGH")]
     [InlineData(new int[] { 239, 12, 184, 21, 65 }, "Ab c")]
+    [InlineData(new int[] { 239, 12, 171, 44, 18, 13, 235, 79 }, "AGAIN")]
     [InlineData(new int[] { 231, 46, 9, 192, 129 }, "Hi")]
     public void DecodeFollowsTheLatches(int[] codewords, string expected)
     {
@@ -39,7 +44,7 @@ public class DecoderTests
     [InlineData(new int[] { 231, 48, 2 })]
     [InlineData(new int[] { 66, 235 })]
     [InlineData(new int[] { 233 })]
-    [InlineData(new int[] { 241, 3, 50 })]
+    [InlineData(new int[] { 241, 200, 5 })]
     public void DecodeRejectsWhatItCannotDecode(int[] codewords)
     {
         Assert.Throws<DecodeCWException>(() => decode(codewords, new string[codewords.Length * 2]));

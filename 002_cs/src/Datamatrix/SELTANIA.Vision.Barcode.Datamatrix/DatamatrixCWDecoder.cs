@@ -409,7 +409,8 @@ namespace SELTANIA.Vision.Barcode.Datamatrix
                     int num9 = num6 % 40;
                     array[num3++] = num7;
                     array[num3++] = num8;
-                    if (num9 != C40_PAD)
+                    // a Shift 1 in the third place pads only the last triplet
+                    if (num9 != C40_PAD || (i < ina.GetLength(0) - 2 && ina[i + 1] != UNLATCH && ina[i + 1] != LATCH_C40))
                     {
                         array[num3++] = num9;
                     }
@@ -417,7 +418,8 @@ namespace SELTANIA.Vision.Barcode.Datamatrix
             }
 
             int[] source = new int[1];
-            for (int j = 0; source[0] < num3; j++)
+            // a shift left without its value at the end of the segment is dropped
+            for (int j = 0; source[0] < num3 && !(source[0] == num3 - 1 && array[source[0]] <= 2); j++)
             {
                 int nextCharFromC = getNextCharFromC40(array, source);
                 if (nextCharFromC == -1)
@@ -641,8 +643,7 @@ namespace SELTANIA.Vision.Barcode.Datamatrix
                         throw new DecodeCWException("Counter after STRUCTURED_APPEND expected");
                     }
 
-                    int num3 = ina[num];
-                    num++;
+                    int num3 = 3; // the sequence indicator and the two file identification codewords
                     outa[num2] = -1;
                     string text = "";
                     for (int i = 0; i < num3; i++)
@@ -668,8 +669,7 @@ namespace SELTANIA.Vision.Barcode.Datamatrix
                         throw new DecodeCWException("Counter after ECI expected");
                     }
 
-                    int num4 = ina[num];
-                    num++;
+                    int num4 = ina[num] <= 127 ? 1 : (ina[num] <= 191 ? 2 : 3); // the ECI designator's codewords
                     outa[num2] = -1;
                     string text2 = "";
                     for (int j = 0; j < num4; j++)

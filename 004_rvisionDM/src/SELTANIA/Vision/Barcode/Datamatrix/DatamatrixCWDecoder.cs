@@ -382,7 +382,8 @@ namespace SELTANIA.Vision.Barcode.Datamatrix
                     int c1_1 = (int)Math.Floor((double)(c1 % 40));
                     numbers[len++] = c1_3;
                     numbers[len++] = c1_2;
-                    if (c1_1 != C40_PAD)
+                    // a Shift 1 in the third place pads only the last triplet
+                    if (c1_1 != C40_PAD || (i < ina.GetLength(0) - 2 && ina[i + 1] != UNLATCH))
                         numbers[len++] = c1_1;
                 }
 
@@ -392,7 +393,8 @@ namespace SELTANIA.Vision.Barcode.Datamatrix
 
             int[] i1 = new int[1];
             i1[0] = 0;
-            while (i1[0] < len)
+            // a shift left without its value at the end of the segment is dropped
+            while (i1[0] < len && !(i1[0] == len - 1 && numbers[i1[0]] <= 2))
             {
                 int number = getNextCharFromC40(numbers, i1);
                 if (number == -1)
@@ -591,8 +593,7 @@ namespace SELTANIA.Vision.Barcode.Datamatrix
                     pointer++;
                     if (!(pointer < ina.GetLength(0)))
                         throw new DecodeCWException("Counter after STRUCTURED_APPEND expected");
-                    int count = ina[pointer];
-                    pointer++;
+                    int count = 3; // the sequence indicator and the two file identification codewords
                     outa[outPointer2] = -1;
                     string value = "";
                     for (int i = 0; i < count; i++)
@@ -611,8 +612,7 @@ namespace SELTANIA.Vision.Barcode.Datamatrix
                     pointer++;
                     if (!(pointer < ina.GetLength(0)))
                         throw new DecodeCWException("Counter after ECI expected");
-                    int count = ina[pointer];
-                    pointer++;
+                    int count = ina[pointer] <= 127 ? 1 : (ina[pointer] <= 191 ? 2 : 3); // the ECI designator's codewords
                     outa[outPointer2] = -1;
                     string value = "";
                     for (int i = 0; i < count; i++)
