@@ -188,6 +188,7 @@ static int VALLEY = 1;
 	{
 		int[] answer                                  = new int[2];
 		bool valley                                   = false;
+		if (start<0) start=0;
 		answer[PEAK]                                  = start;
 		int peak                                      = array[start];
 		for (int i=start+1; i<=end; i++)
@@ -685,7 +686,7 @@ static int VALLEY = 1;
 				if (this.debug) debugMatrix(bitMatrix);
 				if (debug)DebugFrame.defaultInstance.show(rimage, intersSites, "Sample grid");
 
-				if (regionX==0 && regionY==0) regionsBitmaps.Clear();
+				if (regionX==0 && regionY==0) {regionsBitmaps.Clear(); regions.Clear(); finderLines1.Clear(); finderLines2.Clear(); sortedRegions.Clear();}
 				regionsBitmaps.Add(""+regionX+"-"+regionY, bitMatrix);
 
 				llongValleyLine                     = Line.createLine(new RPoint(llongValleyLine.x1, llongValleyLine.y1), 

@@ -872,7 +872,13 @@ namespace SELTANIA.Vision.Datamatrix
 										
 										
 										if (regionX == 0 && regionY == 0)
+										{
 											regionsBitmaps.Clear();
+											regions.Clear();
+											finderLines1.Clear();
+											finderLines2.Clear();
+											sortedRegions.Clear();
+										}
 
                                         regionsBitmaps.Add("" + regionX + "-" + regionY, matrix);
 										
