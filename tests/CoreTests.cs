@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Imaging;
 using SELTANIA.Vision;
+using SELTANIA.Vision.Barcode;
 using SELTANIA.Vision.Progress.core;
 using SELTANIA.Vision.Recognition;
 using Xunit;
@@ -64,5 +65,15 @@ public class CoreTests
         image.setVisited(n);
         Assert.True(image.getVisited(3, 3));
         Assert.False(image.getVisited(2, 3));
+    }
+
+    [Fact]
+    public void RMatrixInvertsAMatrixWhosePivotIsZero()
+    {
+        RMatrix m = new RMatrix(new double[,] { { 0, 2, 0 }, { 1, 0, 0 }, { 0, 0, 4 } }, 3, 3);
+        RMatrix product = m.mult(m.invert());
+        for (int i = 0; i < 3; i++)
+            for (int j = 0; j < 3; j++)
+                Assert.Equal(i == j ? 1 : 0, product.getValue(i, j), 9);
     }
 }

@@ -73,8 +73,22 @@ namespace SELTANIA.Vision.Barcode
             for (k = 1; k <= order; k++)
             {
                 pivot = a[k, k];
-                if (pivot == 0)                    
-                    break;
+                if (pivot == 0)
+                {
+                    //swap with a lower row that has a non-zero pivot
+                    i = k + 1;
+                    while (i <= order && a[i, k] == 0)
+                        i++;
+                    if (i > order)
+                        break;
+                    for (j = 1; j <= n; j++)
+                    {
+                        temp = a[k, j];
+                        a[k, j] = a[i, j];
+                        a[i, j] = temp;
+                    }
+                    pivot = a[k, k];
+                }
                 for (j = 1; j <= n; j++)
                     a[k, j] = a[k, j] / pivot;
                 for (i = 1; i <= order; i++)
