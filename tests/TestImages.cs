@@ -11,7 +11,7 @@ using Xunit;
 public static class TestImages
 {
     public static readonly string SampleDir = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory,
-        "../../../../001_DatamatrixSample/src/examples/csharp/DatamatrixSample"));
+        "../../../../examples/DatamatrixSample"));
 
     public static RImage load(string file)
     {
