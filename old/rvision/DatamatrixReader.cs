@@ -33,7 +33,7 @@ public class DatamatrixReader
 	{
 		DatamatrixReader dm   = new DatamatrixReader();
 
-		dm.test3();
+		dm.readTestFile();
 	}
 
 
@@ -76,7 +76,7 @@ public class DatamatrixReader
 				int[][][] mreg=null;
 				try
 				{
-				mreg                                  = stepD(patt[0], patt[1], 0, 0);
+				mreg                                  = readRegion(patt[0], patt[1], 0, 0);
 				}
 				catch(SELTANIA.Vision.Barcode.Datamatrix.RegionTooLargeException e)
 				{
@@ -129,7 +129,7 @@ public class DatamatrixReader
 		return answer;
 	}
 
-	private void test3()
+	private void readTestFile()
 	{
 	  try
 	  {
@@ -216,15 +216,15 @@ static int VALLEY = 1;
 		return null;
 	}
 
-	protected int calculateNumberOfModulesF1(Line midLine1, Line midLine2)
+	protected int calculateNumberOfModules(Line midLine1, Line midLine2)
 	{
-		int mod1                                      = calculateNumberOfModulesF2(midLine1);
-		int mod2                                      = calculateNumberOfModulesF2(midLine2);
+		int mod1                                      = calculateNumberOfModulesOnLine(midLine1);
+		int mod2                                      = calculateNumberOfModulesOnLine(midLine2);
 		if (mod1!=mod2) return -1;
 		return mod1;
 	}
 
-	protected double calculateMd(Line lLine, Line midLine, Line perpMidLine)
+	protected double calculateMidLineLength(Line lLine, Line midLine, Line perpMidLine)
 	{
 		RPoint intersector1                           = lLine.getIntersect(midLine);
 		RPoint intersector2                           = perpMidLine.getIntersect(midLine);
@@ -275,7 +275,7 @@ static int VALLEY = 1;
 		return midLine;
 	}
 
-	protected int calculateNumberOfModulesF2(Line midLine)
+	protected int calculateNumberOfModulesOnLine(Line midLine)
 	{ 
 		ArrayList rulesAndNoise                       = new ArrayList();
 		RPoint lastBlackPoint                         = null;
@@ -304,7 +304,7 @@ static int VALLEY = 1;
 		rulesAndNoise.Sort();
 		if (rulesAndNoise.Count==0) return -1;
 		rulesAndNoise                                 = getBestDistSet(rulesAndNoise, 0);
-		int modulesLights                             = calculateNumberOfModulesF5(rulesAndNoise, midLine);
+		int modulesLights                             = calculateNumberOfModulesFromDistances(rulesAndNoise, midLine);
 		while (rulesAndNoise.Count>modulesLights)
 		{
 			// First approximation to valid general values
@@ -318,7 +318,7 @@ static int VALLEY = 1;
 			if ((avg-first)>(last-avg))rulesAndNoise.RemoveAt(0);
 			else rulesAndNoise.RemoveAt(rulesAndNoise.Count-1);
 			} // end while remove elements
-			modulesLights                               = calculateNumberOfModulesF5(rulesAndNoise, midLine);
+			modulesLights                               = calculateNumberOfModulesFromDistances(rulesAndNoise, midLine);
 		} // end while recalculate avg and size
 		return modulesLights;
 	}
@@ -331,7 +331,7 @@ static int VALLEY = 1;
 		return sum;
 	}
 
-	protected int calculateNumberOfModulesF5 (ArrayList distances, Line midLine)
+	protected int calculateNumberOfModulesFromDistances (ArrayList distances, Line midLine)
 	{
 		double avgDistances                           = getAvg (distances);
 		double length                                 = midLine.getLength();
@@ -390,7 +390,7 @@ static int VALLEY = 1;
 		for (int i=0; i<a.Length; i++) System.Console.Write (a[i].ToString()+"  ");
 	}
 
-	protected void stepI()
+	protected void readQueuedRegions()
 	{
 		
 		while (sortedRegions.size()>0)
@@ -400,7 +400,7 @@ static int VALLEY = 1;
 		Line llong                                    = (Line)finderLines1[s];
 		Line lshort                                   = (Line)finderLines2[s];
 		int[] region                                  = (int[])regions[s];
-		stepD(llong, lshort, region[0], region[1]);
+		readRegion(llong, lshort, region[0], region[1]);
 		finderLines1.Remove(s);
 		finderLines2.Remove(s);
 		sortedRegions.RemoveAt(0);
@@ -452,7 +452,7 @@ static int VALLEY = 1;
 	/// <summary>
 	/// Calculate the matrix and look for other regions
 	/// </summary>
-	protected int[][][] stepD(Line longFinderLine, Line shortFinderLine, int regionX, int regionY)
+	protected int[][][] readRegion(Line longFinderLine, Line shortFinderLine, int regionX, int regionY)
 	{
 		bool debug                                    = this.debug;
 
@@ -586,7 +586,7 @@ static int VALLEY = 1;
 				if (debug)DebugFrame.defaultInstance.show(rimage, mbound1LongLine, "bounded mid line 1");
 				if (debug)DebugFrame.defaultInstance.show(rimage, mbound1ShortLine, "bounded mid line 2");
 
-				int modulesMidLine                  = calculateNumberOfModulesF1 (mbound1LongLine, mbound1ShortLine);
+				int modulesMidLine                  = calculateNumberOfModules (mbound1LongLine, mbound1ShortLine);
 				if (modulesMidLine!=-1 && !checkRegionSize(modulesMidLine, modulesMidLine)) modulesMidLine=-1;
 
 				if (modulesMidLine==-1)
@@ -616,7 +616,7 @@ static int VALLEY = 1;
 
 				if (debug)DebugFrame.defaultInstance.show(rimage, mbound1LongLine, "try 2 bounded mid line 1");
 				if (debug)DebugFrame.defaultInstance.show(rimage, mbound1ShortLine, "try 2 bounded mid line 2");
-				modulesMidLine                      = calculateNumberOfModulesF1 (mbound1LongLine, mbound1ShortLine);
+				modulesMidLine                      = calculateNumberOfModules (mbound1LongLine, mbound1ShortLine);
 				}
 				
 				if (regionX!=0 || regionY!=0){
@@ -707,7 +707,7 @@ static int VALLEY = 1;
 				if (regionX==0 && regionY==0)
 				{
 					try{
-						stepI();
+						readQueuedRegions();
 					}catch(SELTANIA.Vision.Barcode.Datamatrix.RegionTooLargeException r)
 					{
 						r.ToString();

@@ -31,7 +31,7 @@ namespace SELTANIA.Vision.Datamatrix
 		public static void  main(System.String[] args)
 		{
 			DatamatrixReader vis = new DatamatrixReader();
-			vis.test3();
+			vis.readTestFile();
 		}
 		
 		// Read a DatamatrixCode from an image
@@ -78,7 +78,7 @@ namespace SELTANIA.Vision.Datamatrix
 					int[][][] debugLines = null;
 					try
 					{
-						debugLines = stepD(lpattern[0], lpattern[1], 0, 0);
+						debugLines = readRegion(lpattern[0], lpattern[1], 0, 0);
 					}
 					catch (RegionTooLargeException e5)
 					{						
@@ -151,7 +151,7 @@ namespace SELTANIA.Vision.Datamatrix
 		}
 		
 		
-		private void  test3()
+		private void  readTestFile()
 		{
 			try
 			{
@@ -273,17 +273,17 @@ namespace SELTANIA.Vision.Datamatrix
 		}
 		
 		// returns -1 if not valid value
-		protected int calculateNumberOfModulesF1(Line midLine1, Line midLine2)
+		protected int calculateNumberOfModules(Line midLine1, Line midLine2)
 		{
-			int modules1 = calculateNumberOfModulesF2(midLine1);
-			int modules2 = calculateNumberOfModulesF2(midLine2);
+			int modules1 = calculateNumberOfModulesOnLine(midLine1);
+			int modules2 = calculateNumberOfModulesOnLine(midLine2);
 			
 			if (!(modules1 == modules2))
 				return - 1;
 			
 			return modules1;
 		}
-		protected double calculateMd(Line lLine, Line midLine, Line perpMidLine)
+		protected double calculateMidLineLength(Line lLine, Line midLine, Line perpMidLine)
 		{
 			RPoint end = lLine.getIntersect(midLine);
 			RPoint start = perpMidLine.getIntersect(midLine);
@@ -329,7 +329,7 @@ namespace SELTANIA.Vision.Datamatrix
 			return midLine;
 		}
 		
-		protected int calculateNumberOfModulesF2(Line midLine)
+		protected int calculateNumberOfModulesOnLine(Line midLine)
 		{
 			System.Collections.ArrayList distances = new System.Collections.ArrayList();
 			RPoint first = null;
@@ -366,7 +366,7 @@ namespace SELTANIA.Vision.Datamatrix
 			
 			distances = getBestDistSet(distances, 0);
 			
-			int modules = calculateNumberOfModulesF5(distances, midLine);
+			int modules = calculateNumberOfModulesFromDistances(distances, midLine);
 			
 			while (distances.Count > modules)
 			{
@@ -385,7 +385,7 @@ namespace SELTANIA.Vision.Datamatrix
 					else
 						distances.RemoveAt(distances.Count - 1);
 				}
-				modules = calculateNumberOfModulesF5(distances, midLine);
+				modules = calculateNumberOfModulesFromDistances(distances, midLine);
 			}
 			return modules;
 		}
@@ -401,7 +401,7 @@ namespace SELTANIA.Vision.Datamatrix
 			
 			return avg;
 		}
-		protected int calculateNumberOfModulesF5(System.Collections.ArrayList distances, Line midLine)
+		protected int calculateNumberOfModulesFromDistances(System.Collections.ArrayList distances, Line midLine)
 		{
 			double avg = getAvg(distances);
 			
@@ -482,7 +482,7 @@ namespace SELTANIA.Vision.Datamatrix
 				System.Console.Write(a[i].ToString() + "  ");
 		}
 		
-		protected void  stepI()
+		protected void  readQueuedRegions()
 		{
 			
 			while (sortedRegions.size() > 0)
@@ -495,7 +495,7 @@ namespace SELTANIA.Vision.Datamatrix
 				
 				int[] o = (int[]) regions[a];
 				
-				stepD(l1, l2, o[0], o[1]);
+				readRegion(l1, l2, o[0], o[1]);
 				
 				finderLines1.Remove(a);
 				finderLines2.Remove(a);
@@ -567,7 +567,7 @@ namespace SELTANIA.Vision.Datamatrix
 		}
 
 		
-		protected int[][][] stepD(Line longFinderLine, Line shortFinderLine, int regionX, int regionY)
+		protected int[][][] readRegion(Line longFinderLine, Line shortFinderLine, int regionX, int regionY)
 		{
 			bool debug = this.debug;
 			if (debugTarget.Length > 0)
@@ -746,7 +746,7 @@ namespace SELTANIA.Vision.Datamatrix
 									if (debug)
 										DebugFrame.defaultInstance.show(rimage, boundedShortFinderMid, "bounded mid line 2");
 									
-									int numberOfModules = calculateNumberOfModulesF1(boundedLongFinderMid, boundedShortFinderMid);
+									int numberOfModules = calculateNumberOfModules(boundedLongFinderMid, boundedShortFinderMid);
 									if (numberOfModules != - 1)
 										if (!checkRegionSize(numberOfModules, numberOfModules))
 											numberOfModules = - 1;
@@ -767,7 +767,7 @@ namespace SELTANIA.Vision.Datamatrix
 										if (debug)
 											DebugFrame.defaultInstance.show(rimage, boundedShortFinderMid, "try 2 bounded mid line 2");
 										
-										numberOfModules = calculateNumberOfModulesF1(boundedLongFinderMid, boundedShortFinderMid);
+										numberOfModules = calculateNumberOfModules(boundedLongFinderMid, boundedShortFinderMid);
 									}
 									
 									// Check region size is supported
@@ -902,7 +902,7 @@ namespace SELTANIA.Vision.Datamatrix
 										{
 											try
 											{
-												stepI();
+												readQueuedRegions();
 											}
 											catch (RegionTooLargeException e3)
 											{

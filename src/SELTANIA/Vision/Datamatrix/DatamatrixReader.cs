@@ -13,7 +13,7 @@ namespace SELTANIA.Vision.Datamatrix
 		public static void  main(string[] args)
 		{
 			DatamatrixReader r = new DatamatrixReader();
-			r.test3();
+			r.readTestFile();
 		}
 		
 		private System.Collections.Hashtable regions = new System.Collections.Hashtable();
@@ -74,14 +74,14 @@ namespace SELTANIA.Vision.Datamatrix
 				
 				
 				ImageObject obj = (ImageObject) (blobs.elementAt(n));
-				Vector ls = lf.findLPattern(obj, rimage);
+				Vector lPatterns = lf.findLPattern(obj, rimage);
 				
-				for (int vclp = 0; vclp < ls.size(); vclp++)
+				for (int p = 0; p < lPatterns.size(); p++)
 				{
 					
-					Line[] l = (Line[]) ls.elementAt(vclp);
+					Line[] l = (Line[]) lPatterns.elementAt(p);
 					
-					int[][][] sa = null;
+					int[][][] regionBitmaps = null;
 					try
 					{
 						initializeRegions();
@@ -101,48 +101,48 @@ namespace SELTANIA.Vision.Datamatrix
 						}
 						
 						if (!(alreadyFound))
-							sa = stepD(l[0], l[1], 0, 0);
+							regionBitmaps = readRegion(l[0], l[1], 0, 0);
 					}
 					catch (RegionTooLargeException e)
 					{
 						e.ToString();
 					}
 					
-					if (sa != null)
+					if (regionBitmaps != null)
 					{
 						DatamatrixDecoder decoder = new DatamatrixDecoder();
 						decoder.setConfiguration(configuration);
-						int[] dcodeworks = null;
+						int[] codewords = null;
 						try
 						{
-							dcodeworks = decoder.getCodewords(sa, regionsCountY, regionsCountX);
+							codewords = decoder.getCodewords(regionBitmaps, regionsCountY, regionsCountX);
 						}
 						catch (System.Exception e)
 						{
 							if (debug)
 								System.Console.Out.WriteLine("Could not get codewords: " + e.Message);
-							dcodeworks = null;
+							codewords = null;
 						}
 
 						
-						if (dcodeworks != null)
+						if (codewords != null)
 						{
 							
-							DatamatrixCWDecoder decoder2 = new DatamatrixCWDecoder();
+							DatamatrixCWDecoder cwDecoder = new DatamatrixCWDecoder();
 							
-							int[] avalue = new int[]{0};
-							int[] numavalue = new int[]{0};
-							int[] aint = new int[dcodeworks.GetLength(0) * 2];
-							System.String[] astring = new System.String[aint.GetLength(0)];
+							int[] inPointer = new int[]{0};
+							int[] outPointer = new int[]{0};
+							int[] values = new int[codewords.GetLength(0) * 2];
+							System.String[] specialSymbols = new System.String[values.GetLength(0)];
 							try
 							{
-								decoder2.decode(avalue, dcodeworks, numavalue, aint, astring);
+								cwDecoder.decode(inPointer, codewords, outPointer, values, specialSymbols);
 								
-								int[] outVals = new int[numavalue[0]];
+								int[] outVals = new int[outPointer[0]];
 								
 								int i1 = 0;
-								for (; i1 < numavalue[0]; i1++)
-									outVals[i1] = aint[i1];
+								for (; i1 < outPointer[0]; i1++)
+									outVals[i1] = values[i1];
 								
 								
 								datamatrixBarcodes.Add(new DatamatrixData(outVals, (int) l[0].x1, (int) l[0].y1));
@@ -177,7 +177,7 @@ namespace SELTANIA.Vision.Datamatrix
 			return dmds;
 		}
 		
-		private void  test3()
+		private void  readTestFile()
         {
             try {
                 System.Drawing.Bitmap img = loadImage("c:\\a\\dmg30.png");
@@ -306,16 +306,16 @@ namespace SELTANIA.Vision.Datamatrix
             return null;
         }
 
-		protected int calculateNumberOfModulesF1(Line midLine1, Line midLine2)
+		protected int calculateNumberOfModules(Line midLine1, Line midLine2)
         {
-            int n1 = calculateNumberOfModulesF2(midLine1);
-            int n2 = calculateNumberOfModulesF2(midLine2);
+            int n1 = calculateNumberOfModulesOnLine(midLine1);
+            int n2 = calculateNumberOfModulesOnLine(midLine2);
             if (!(n1 == n2))
                 return -1;
             return n1;
         }
 
-        protected double calculateMd(Line lLine, Line midLine, Line perpMidLine)
+        protected double calculateMidLineLength(Line lLine, Line midLine, Line perpMidLine)
         {
             RPoint p1 = lLine.getIntersect(midLine);
             RPoint p2 = perpMidLine.getIntersect(midLine);
@@ -359,7 +359,7 @@ namespace SELTANIA.Vision.Datamatrix
 			return midLine;
 		}
 		
-		protected int calculateNumberOfModulesF2(Line midLine)
+		protected int calculateNumberOfModulesOnLine(Line midLine)
 		{
 			
 			System.Collections.ArrayList allDistances = new System.Collections.ArrayList();
@@ -398,7 +398,7 @@ namespace SELTANIA.Vision.Datamatrix
 			
 			allDistances = getBestDistSet(allDistances, 0);
 
-			int result = calculateNumberOfModulesF5(allDistances, midLine);
+			int result = calculateNumberOfModulesFromDistances(allDistances, midLine);
 			
 
 
@@ -417,7 +417,7 @@ namespace SELTANIA.Vision.Datamatrix
                     else
                         allDistances.RemoveAt(allDistances.Count - 1);
                 }
-				result = calculateNumberOfModulesF5(allDistances, midLine);
+				result = calculateNumberOfModulesFromDistances(allDistances, midLine);
 			}
 
 			return result;
@@ -436,7 +436,7 @@ namespace SELTANIA.Vision.Datamatrix
         }
 
 
-        protected int calculateNumberOfModulesF5(System.Collections.ArrayList distances, Line midLine)
+        protected int calculateNumberOfModulesFromDistances(System.Collections.ArrayList distances, Line midLine)
         {
             double avg =getAvg(distances);
             double len = midLine.getLength();
@@ -545,7 +545,7 @@ namespace SELTANIA.Vision.Datamatrix
                 System.Console.Write(a[i].ToString() + "  ");
         }
 
-		protected void stepI()
+		protected void readQueuedRegions()
 		{
 			while (sortedRegions.size() > 0)
 			{
@@ -557,7 +557,7 @@ namespace SELTANIA.Vision.Datamatrix
 				
 				
 				
-					stepD(l1, l2, r[0], r[1]);
+					readRegion(l1, l2, r[0], r[1]);
 
 				
 				
@@ -578,7 +578,7 @@ namespace SELTANIA.Vision.Datamatrix
 			while (regionsBitmaps["0-" + regionsY] != null)
 				regionsY++;
 			
-			int[][][] AA = new int[(int) (regionsX * regionsY)][][];
+			int[][][] bitmaps = new int[regionsX * regionsY][][];
 			
 			int k = 0;
 			for (int j = 0; j < regionsY; j++)
@@ -587,8 +587,8 @@ namespace SELTANIA.Vision.Datamatrix
 				{
 					if (regionsBitmaps[i + "-" + j] == null)
 						return null;
-					int[][] A = (int[][]) regionsBitmaps[i + "-" + j];
-					AA[k++] = A;
+					int[][] bitmap = (int[][]) regionsBitmaps[i + "-" + j];
+					bitmaps[k++] = bitmap;
 				}
 			}
 			
@@ -600,7 +600,7 @@ namespace SELTANIA.Vision.Datamatrix
 			configuration = -1;
 			for (int i = 0; i < DatamatrixDecoder.configuration.GetLength(0); i++)
 			{
-				if (DatamatrixDecoder.configuration[i][DatamatrixDecoder.COLDATA] == modulesRegion && DatamatrixDecoder.configuration[i][DatamatrixDecoder.ROWDATA] == modulesRegion && regionsCountY == regionsCountX && DatamatrixDecoder.configuration[i][DatamatrixDecoder.REGIONS] == AA.GetLength(0))
+				if (DatamatrixDecoder.configuration[i][DatamatrixDecoder.COLDATA] == modulesRegion && DatamatrixDecoder.configuration[i][DatamatrixDecoder.ROWDATA] == modulesRegion && regionsCountY == regionsCountX && DatamatrixDecoder.configuration[i][DatamatrixDecoder.REGIONS] == bitmaps.GetLength(0))
 				{
 					configuration = i;
 					break;
@@ -610,7 +610,7 @@ namespace SELTANIA.Vision.Datamatrix
 			if (configuration == -1)
 				return null;
 
-			return AA;
+			return bitmaps;
 		}
 		
 		protected bool checkRegionSize(int modulesX, int modulesY)
@@ -627,16 +627,16 @@ namespace SELTANIA.Vision.Datamatrix
 		}
 		
 		
-		protected int[][][] stepD(Line longFinderLine, Line shortFinderLine, int regionX, int regionY)
+		protected int[][][] readRegion(Line longFinderLine, Line shortFinderLine, int regionX, int regionY)
 		{
 			
-			bool f3 = debug;
+			bool debugRegion = debug;
 			
 			if (debugTarget.Length > 0)
-				f3 = debugTarget.Equals(regionX + "-" + regionY);
+				debugRegion = debugTarget.Equals(regionX + "-" + regionY);
 			
 			RPoint intersect = longFinderLine.getIntersect(shortFinderLine);
-			if (f3)
+			if (debugRegion)
             {
                 DebugFrame.defaultInstance.show(rimage, longFinderLine, "long line");
                 DebugFrame.defaultInstance.show(rimage, shortFinderLine, "short line");
@@ -667,7 +667,7 @@ namespace SELTANIA.Vision.Datamatrix
 
 			RPoint pixelLongPixel = perpLongPixel.getIntersect(perpShortPixel);
 			Line pixelsLine = Line.createLine(intersect, pixelLongPixel);
-			if (f3) DebugFrame.defaultInstance.show(rimage, pixelsLine, "bisect");
+			if (debugRegion) DebugFrame.defaultInstance.show(rimage, pixelsLine, "bisect");
 
 
 			int[] transitions1 = new int[(int) (System.Math.Ceiling(longFinderLine.getLength() * 1.1))];
@@ -687,27 +687,27 @@ namespace SELTANIA.Vision.Datamatrix
 
 			LineWalker walker1 = LineWalker.Create(longFinderLine,1.2);
 			LineWalker walker2 = LineWalker.Create(shortFinderLine,1.2);
-			Line lastLine1 = null, lastLine2 = null;
+			Line perpLine1 = null, perpLine2 = null;
 			int i = 0;
 			RPoint p1 = walker1.getNextPoint();
 			RPoint p2 = walker2.getNextPoint();
 			while (p1 != null && p2 != null && i < transitions1.GetLength(0) && i < transitions2.GetLength(0))
 			{
-				lastLine1 = longFinderLine.getPerp(p1, shortFinderLine.getLength());
-				lastLine1 =  Line.createLine(p1, pixelsLine.getIntersect(lastLine1));
+				perpLine1 = longFinderLine.getPerp(p1, shortFinderLine.getLength());
+				perpLine1 =  Line.createLine(p1, pixelsLine.getIntersect(perpLine1));
                 
-				lastLine2 = shortFinderLine.getPerp(p2, longFinderLine.getLength());
-				lastLine2 =  Line.createLine(p2, pixelsLine.getIntersect(lastLine2));
+				perpLine2 = shortFinderLine.getPerp(p2, longFinderLine.getLength());
+				perpLine2 =  Line.createLine(p2, pixelsLine.getIntersect(perpLine2));
 
 
-				LineWalker walker3 = LineWalker.Create(lastLine1);
-				LineWalker walker4 = LineWalker.Create(lastLine2);
+				LineWalker walker3 = LineWalker.Create(perpLine1);
+				LineWalker walker4 = LineWalker.Create(perpLine2);
 				int t = 0;
 				bool lastCol = true;
                 RPoint pp = walker3.getNextPoint();
 				
 				
-				lastCol = pixelIsBlack(new RPoint(lastLine1.x1, lastLine1.y1));
+				lastCol = pixelIsBlack(new RPoint(perpLine1.x1, perpLine1.y1));
 				
 				if (i > 5)
                     while (pp != null)
@@ -721,17 +721,17 @@ namespace SELTANIA.Vision.Datamatrix
                         pp = walker3.getNextPoint();
                     }
 				
-				double factor = longFinderLine.getLength() / lastLine1.getLength();
+				double factor = longFinderLine.getLength() / perpLine1.getLength();
 				transitions1[i] = (int) (t * factor);
 				unweightedtransitions1[i] = t;
-				arrayLines1[i] = lastLine1;
+				arrayLines1[i] = perpLine1;
 				
 				
 				
 				
 				t = 0;
 				pp = walker4.getNextPoint();
-				lastCol = pixelIsBlack(new RPoint(lastLine1.x2, lastLine2.y1));
+				lastCol = pixelIsBlack(new RPoint(perpLine1.x2, perpLine2.y1));
 				
 				
 				if (i > 5)
@@ -755,10 +755,10 @@ namespace SELTANIA.Vision.Datamatrix
                         pp = walker4.getNextPoint();
                     }
 				
-				factor = longFinderLine.getLength() / lastLine2.getLength();
+				factor = longFinderLine.getLength() / perpLine2.getLength();
 				transitions2[i] = (int) (t * factor);
 				unweightedtransitions2[i] = t;
-				arrayLines2[i] = lastLine2;
+				arrayLines2[i] = perpLine2;
 				
 				p1 = walker1.getNextPoint();
 				p2 = walker2.getNextPoint();
@@ -786,9 +786,9 @@ namespace SELTANIA.Vision.Datamatrix
 				int offset = (int) (cont * 0.15);
 				int module = offset;
                 if (dotSize > 0) module = dotSize;
-				int ss = v[PEAK] - module;
-                if (searchForFirstValley) ss = h[VALLEY];
-				h = getNextPeakValley(transitions2, unweightedtransitions2, ss, v[VALLEY] + module);
+				int searchStart = v[PEAK] - module;
+                if (searchForFirstValley) searchStart = h[VALLEY];
+				h = getNextPeakValley(transitions2, unweightedtransitions2, searchStart, v[VALLEY] + module);
 				if (h == null)
 				{
 					if (offset > module)
@@ -796,8 +796,8 @@ namespace SELTANIA.Vision.Datamatrix
                         if (!(searchForFirstValley))
                         {
                             module = offset;
-                            ss = v[PEAK] - module;
-                            h = getNextPeakValley(transitions2, unweightedtransitions2, ss, v[VALLEY] + module);
+                            searchStart = v[PEAK] - module;
+                            h = getNextPeakValley(transitions2, unweightedtransitions2, searchStart, v[VALLEY] + module);
                         }
 					}
 				}
@@ -809,30 +809,30 @@ namespace SELTANIA.Vision.Datamatrix
 					
 					searchForFirstValley = true;
 					
-					Line lastLine = arrayLines1[v[PEAK]];
-					Line lastLine3 = arrayLines1[v[VALLEY]];
-					lastLine2 = arrayLines2[h[PEAK]];
-					Line lastLine4 = arrayLines2[h[VALLEY]];
+					Line peakLine1 = arrayLines1[v[PEAK]];
+					Line valleyLine1 = arrayLines1[v[VALLEY]];
+					Line peakLine2 = arrayLines2[h[PEAK]];
+					Line valleyLine2 = arrayLines2[h[VALLEY]];
 					
 					
 					
 					
 					
-					if (lastLine != null && lastLine3 != null && lastLine2 != null && lastLine4 != null)
+					if (peakLine1 != null && valleyLine1 != null && peakLine2 != null && valleyLine2 != null)
 					{
-						Line midLine = calculateMidLine(longFinderLine, lastLine, lastLine3, lastLine4, v[PEAK], v[VALLEY], unweightedtransitions1, arrayLines1, f3, true);
-						Line midLine2 = calculateMidLine(shortFinderLine, lastLine2, lastLine4, lastLine3, h[PEAK], h[VALLEY], unweightedtransitions2, arrayLines2, f3, true);
+						Line midLine = calculateMidLine(longFinderLine, peakLine1, valleyLine1, valleyLine2, v[PEAK], v[VALLEY], unweightedtransitions1, arrayLines1, debugRegion, true);
+						Line midLine2 = calculateMidLine(shortFinderLine, peakLine2, valleyLine2, valleyLine1, h[PEAK], h[VALLEY], unweightedtransitions2, arrayLines2, debugRegion, true);
 						
 						
 						
 						// Some sides have no broken modules, cut here
 						Line bMidLine = boundMidLine(longFinderLine, midLine, midLine2);
 						Line bMidLine2 = boundMidLine(shortFinderLine, midLine2, midLine);
-						if (f3) DebugFrame.defaultInstance.show(rimage, bMidLine, "bounded mid line 1");
-						if (f3) DebugFrame.defaultInstance.show(rimage, bMidLine2, "bounded mid line 2");
+						if (debugRegion) DebugFrame.defaultInstance.show(rimage, bMidLine, "bounded mid line 1");
+						if (debugRegion) DebugFrame.defaultInstance.show(rimage, bMidLine2, "bounded mid line 2");
 
 
-                        int modulesXY = calculateNumberOfModulesF1(bMidLine, bMidLine2);
+                        int modulesXY = calculateNumberOfModules(bMidLine, bMidLine2);
                         if ((modulesXY != - 1) && (!checkRegionSize(modulesXY, modulesXY)))
                             modulesXY = - 1;
 
@@ -840,8 +840,8 @@ namespace SELTANIA.Vision.Datamatrix
 						if (modulesXY == - 1)
 						{
 							
-							midLine = calculateMidLine(longFinderLine, lastLine, lastLine3, lastLine4, v[PEAK], v[VALLEY], unweightedtransitions1, arrayLines1, f3, false);
-							midLine2 = calculateMidLine(shortFinderLine, lastLine2, lastLine4, lastLine3, h[PEAK], h[VALLEY], unweightedtransitions2, arrayLines2, f3, false);
+							midLine = calculateMidLine(longFinderLine, peakLine1, valleyLine1, valleyLine2, v[PEAK], v[VALLEY], unweightedtransitions1, arrayLines1, debugRegion, false);
+							midLine2 = calculateMidLine(shortFinderLine, peakLine2, valleyLine2, valleyLine1, h[PEAK], h[VALLEY], unweightedtransitions2, arrayLines2, debugRegion, false);
 							
 							
 							
@@ -849,10 +849,10 @@ namespace SELTANIA.Vision.Datamatrix
 							bMidLine = boundMidLine(longFinderLine, midLine, midLine2);
 							bMidLine2 = boundMidLine(shortFinderLine, midLine2, midLine);
 
-							if (f3) DebugFrame.defaultInstance.show(rimage, bMidLine, "try 2 bounded mid line 1");
-							if (f3) DebugFrame.defaultInstance.show(rimage, bMidLine2, "try 2 bounded mid line 2");
+							if (debugRegion) DebugFrame.defaultInstance.show(rimage, bMidLine, "try 2 bounded mid line 1");
+							if (debugRegion) DebugFrame.defaultInstance.show(rimage, bMidLine2, "try 2 bounded mid line 2");
 
-							modulesXY = calculateNumberOfModulesF1(bMidLine, bMidLine2);
+							modulesXY = calculateNumberOfModules(bMidLine, bMidLine2);
 						}
 						
 						if (regionX != 0 || regionY != 0)
@@ -936,7 +936,7 @@ namespace SELTANIA.Vision.Datamatrix
 							}
 
                             if (debug) debugMatrix(m);
-							if (f3) DebugFrame.defaultInstance.show(rimage, pixels, "Sample grid");
+							if (debugRegion) DebugFrame.defaultInstance.show(rimage, pixels, "Sample grid");
 							
 							
 							
@@ -945,22 +945,22 @@ namespace SELTANIA.Vision.Datamatrix
 							regionsBitmaps.Add(regionX + "-" + regionY, m);
 
 							
-							lastLine3 = Line.createLine(new RPoint(lastLine3.x1, lastLine3.y1), shortFinderLine.getPerp(new RPoint(shortFinderLine.x2, shortFinderLine.y2), 100).getIntersect(lastLine3));
-							lastLine4 = Line.createLine(new RPoint(lastLine4.x1, lastLine4.y1), longFinderLine.getPerp(new RPoint(longFinderLine.x2, longFinderLine.y2), 100).getIntersect(lastLine4));
-							addRegion(Line.createLine(new RPoint(lastLine3.x1, lastLine3.y1), new RPoint(longFinderLine.x2, longFinderLine.y2)), lastLine3, regionX + 1, regionY);
+							valleyLine1 = Line.createLine(new RPoint(valleyLine1.x1, valleyLine1.y1), shortFinderLine.getPerp(new RPoint(shortFinderLine.x2, shortFinderLine.y2), 100).getIntersect(valleyLine1));
+							valleyLine2 = Line.createLine(new RPoint(valleyLine2.x1, valleyLine2.y1), longFinderLine.getPerp(new RPoint(longFinderLine.x2, longFinderLine.y2), 100).getIntersect(valleyLine2));
+							addRegion(Line.createLine(new RPoint(valleyLine1.x1, valleyLine1.y1), new RPoint(longFinderLine.x2, longFinderLine.y2)), valleyLine1, regionX + 1, regionY);
 							
-							addRegion(lastLine4, Line.createLine(new RPoint(lastLine4.x1, lastLine4.y1), new RPoint(shortFinderLine.x2, shortFinderLine.y2)), regionX, regionY + 1);
+							addRegion(valleyLine2, Line.createLine(new RPoint(valleyLine2.x1, valleyLine2.y1), new RPoint(shortFinderLine.x2, shortFinderLine.y2)), regionX, regionY + 1);
 							
-							RPoint pp = lastLine4.getIntersect(lastLine3);
+							RPoint pp = valleyLine2.getIntersect(valleyLine1);
 							
-							addRegion(Line.createLine(pp, lastLine4.getEndPoint()), Line.createLine(pp, lastLine3.getEndPoint()), regionX + 1, regionY + 1);
+							addRegion(Line.createLine(pp, valleyLine2.getEndPoint()), Line.createLine(pp, valleyLine1.getEndPoint()), regionX + 1, regionY + 1);
 
 
 							if (regionX == 0 && regionY == 0)
 							{
 								try
 								{
-									stepI();
+									readQueuedRegions();
 								}
 								catch (RegionTooLargeException)
 								{
@@ -968,10 +968,10 @@ namespace SELTANIA.Vision.Datamatrix
 									continue;
 								}
 								
-								int[][][] AA = checkProcessedRegions();
+								int[][][] bitmaps = checkProcessedRegions();
 								
-								if (AA != null)
-									return AA;
+								if (bitmaps != null)
+									return bitmaps;
 								
 								initializeRegions();
 							}
