@@ -297,27 +297,27 @@ namespace SELTANIA.Vision.Barcode.Datamatrix
         };
         public void decodeBase256(int[] inPointer, int[] ina, int[] outPointer, int[] outa, string[] specialSymbols)
         {
-            int num = random255Inverse(ina[inPointer[0]], inPointer[0] + 1);
-            int num2 = 0;
-            if (num < 250)
+            int r = random255Inverse(ina[inPointer[0]], inPointer[0] + 1);
+            int count = 0;
+            if (r < 250)
             {
-                num2 = num;
+                count = r;
             }
             else
             {
-                num -= 249;
+                r -= 249;
                 inPointer[0]++;
                 if (inPointer[0] >= ina.GetLength(0))
                 {
                     throw new DecodeCWException("Length codeword after BASE256 expected");
                 }
 
-                int num3 = random255Inverse(ina[inPointer[0]], inPointer[0] + 1);
-                num2 = num * 250 + num3;
+                int y = random255Inverse(ina[inPointer[0]], inPointer[0] + 1);
+                count = r * 250 + y;
             }
 
             inPointer[0]++;
-            for (int i = 0; i < num2; i++)
+            for (int i = 0; i < count; i++)
             {
                 if (inPointer[0] < 0 || inPointer[0] >= ina.GetLength(0))
                 {
@@ -337,12 +337,12 @@ namespace SELTANIA.Vision.Barcode.Datamatrix
 
         private void decodeC40(int[] inPointer, int[] ina, int[] outPointer, int[] outa, string[] specialSymbols, bool textMode)
         {
-            int num = inPointer[0];
-            int num2 = outPointer[0];
-            int[] array = new int[(int)Math.Ceiling(ina.GetLength(0) * 1.5)];
-            int num3 = 0;
+            int pointer = inPointer[0];
+            int outIndex = outPointer[0];
+            int[] numbers = new int[(int)Math.Ceiling(ina.GetLength(0) * 1.5)];
+            int len = 0;
             int i;
-            for (i = num; i < ina.GetLength(0); i++)
+            for (i = pointer; i < ina.GetLength(0); i++)
             {
                 if (i == ina.GetLength(0) - 1)
                 {
@@ -351,42 +351,42 @@ namespace SELTANIA.Vision.Barcode.Datamatrix
 
                 if (ina[i] == UNLATCH)
                 {
-                    bool flag = false;
-                    if (num3 > 0)
+                    bool remHalfLetter = false;
+                    if (len > 0)
                     {
-                        if (array[num3 - 1] == 1)
+                        if (numbers[len - 1] == 1)
                         {
-                            flag = true;
+                            remHalfLetter = true;
                         }
 
-                        if (array[num3 - 1] == 2)
+                        if (numbers[len - 1] == 2)
                         {
-                            flag = true;
+                            remHalfLetter = true;
                         }
                     }
 
-                    if (num3 > 1)
+                    if (len > 1)
                     {
-                        if (array[num3 - 1] == 30 && array[num3 - 2] == 1)
+                        if (numbers[len - 1] == 30 && numbers[len - 2] == 1)
                         {
-                            flag = true;
+                            remHalfLetter = true;
                         }
 
-                        if (array[num3 - 1] == 30 && array[num3 - 2] == 2)
+                        if (numbers[len - 1] == 30 && numbers[len - 2] == 2)
                         {
-                            flag = true;
+                            remHalfLetter = true;
                         }
                     }
 
                     if (i < ina.GetLength(0))
                     {
-                        if (flag)
+                        if (remHalfLetter)
                         {
                             inPointer[0] = i + 1;
-                            int[] array2 = new int[1];
-                            int[] array3 = new int[1];
-                            decodeAscii(inPointer, ina, array2, array3, null);
-                            array[num3++] = array3[0];
+                            int[] asciiPointer = new int[1];
+                            int[] asciiValue = new int[1];
+                            decodeAscii(inPointer, ina, asciiPointer, asciiValue, null);
+                            numbers[len++] = asciiValue[0];
                         }
                     }
 
@@ -400,93 +400,93 @@ namespace SELTANIA.Vision.Barcode.Datamatrix
 
                 if (i < ina.GetLength(0) - 1)
                 {
-                    int num4 = ina[i++];
-                    int num5 = ina[i];
-                    int num6 = num4 * 256 + num5;
-                    num6--;
-                    int num7 = (int)Math.Floor((double)(num6 / 1600));
-                    int num8 = (int)Math.Floor((double)(num6 % 1600 / 40));
-                    int num9 = num6 % 40;
-                    array[num3++] = num7;
-                    array[num3++] = num8;
+                    int cw1 = ina[i++];
+                    int cw2 = ina[i];
+                    int value = cw1 * 256 + cw2;
+                    value--;
+                    int value1 = value / 1600;
+                    int value2 = value % 1600 / 40;
+                    int value3 = value % 40;
+                    numbers[len++] = value1;
+                    numbers[len++] = value2;
                     // a Shift 1 in the third place pads only the last triplet
-                    if (num9 != C40_PAD || (i < ina.GetLength(0) - 2 && ina[i + 1] != UNLATCH && ina[i + 1] != LATCH_C40))
+                    if (value3 != C40_PAD || (i < ina.GetLength(0) - 2 && ina[i + 1] != UNLATCH && ina[i + 1] != LATCH_C40))
                     {
-                        array[num3++] = num9;
+                        numbers[len++] = value3;
                     }
                 }
             }
 
-            int[] source = new int[1];
+            int[] numberPointer = new int[1];
             // a shift left without its value at the end of the segment is dropped
-            for (int j = 0; source[0] < num3 && !(source[0] == num3 - 1 && array[source[0]] <= 2); j++)
+            while (numberPointer[0] < len && !(numberPointer[0] == len - 1 && numbers[numberPointer[0]] <= 2))
             {
-                int nextCharFromC = getNextCharFromC40(array, source);
-                if (nextCharFromC == -1)
+                int number = getNextCharFromC40(numbers, numberPointer);
+                if (number == -1)
                 {
-                    throw new DecodeCWException("Could not decode C40 value " + array[source[0]]);
+                    throw new DecodeCWException("Could not decode C40 value " + numbers[numberPointer[0]]);
                 }
 
                 if (textMode)
                 {
-                    char c = (char)nextCharFromC;
-                    string text = "" + c;
-                    if (c >= 'a' && c <= 'z')
+                    char letter = (char)number;
+                    string text = "" + letter;
+                    if (letter >= 'a' && letter <= 'z')
                     {
                         text = text.ToUpper();
                     }
 
-                    if (c >= 'A' && c <= 'Z')
+                    if (letter >= 'A' && letter <= 'Z')
                     {
                         text = text.ToLower();
                     }
 
-                    nextCharFromC = text[0];
+                    number = text[0];
                 }
 
-                outa[num2++] = nextCharFromC;
+                outa[outIndex++] = number;
             }
 
             inPointer[0] = i;
-            outPointer[0] = num2;
+            outPointer[0] = outIndex;
         }
 
-        private int getNextCharFromC40(int[] ina, int[] inPointer)
+        private int getNextCharFromC40(int[] numbers, int[] inPointer)
         {
-            int num = 1;
-            int num2 = inPointer[0];
-            if (ina[num2] <= 2 && num2 + 1 < ina.GetLength(0))
+            int length = 1;
+            int pointer = inPointer[0];
+            if (numbers[pointer] <= 2 && pointer + 1 < numbers.GetLength(0))
             {
-                num = 2;
+                length = 2;
             }
 
-            if (ina[num2] == 1 && num2 + 2 < ina.GetLength(0) && ina[num2 + 1] == 30)
+            if (numbers[pointer] == 1 && pointer + 2 < numbers.GetLength(0) && numbers[pointer + 1] == 30)
             {
-                num = 3;
-                if (num2 + 3 < ina.GetLength(0) && ina[num2 + 2] <= 2)
+                length = 3;
+                if (pointer + 3 < numbers.GetLength(0) && numbers[pointer + 2] <= 2)
                 {
-                    num = 4;
+                    length = 4;
                 }
             }
 
-            for (int i = 0; i < C40Codes.GetLength(0); i++)
+            for (int code = 0; code < C40Codes.GetLength(0); code++)
             {
-                if (C40Codes[i].GetLength(0) == num)
+                if (C40Codes[code].GetLength(0) == length)
                 {
-                    bool flag = true;
-                    for (int j = 0; j < num; j++)
+                    bool found = true;
+                    for (int j = 0; j < length; j++)
                     {
-                        if (C40Codes[i][j] != ina[num2 + j])
+                        if (C40Codes[code][j] != numbers[pointer + j])
                         {
-                            flag = false;
+                            found = false;
                             break;
                         }
                     }
 
-                    if (flag)
+                    if (found)
                     {
-                        inPointer[0] = num2 + num;
-                        return i;
+                        inPointer[0] = pointer + length;
+                        return code;
                     }
                 }
             }
@@ -496,296 +496,296 @@ namespace SELTANIA.Vision.Barcode.Datamatrix
 
         public void decode(int[] inPointer, int[] ina, int[] outPointer, int[] outa, string[] specialSymbols)
         {
-            int num = inPointer[0];
-            int num2 = E_ASCII;
-            int num3 = num2;
-            while (num < ina.GetLength(0))
+            int pointer = inPointer[0];
+            int encoding = E_ASCII;
+            int lastEncoding = encoding;
+            while (pointer < ina.GetLength(0))
             {
-                if (ina[num] == PAD)
+                if (ina[pointer] == PAD)
                 {
-                    num++;
-                    while (num < ina.GetLength(0) && random253Inverse(ina[num], num + 1) == PAD)
+                    pointer++;
+                    while (pointer < ina.GetLength(0) && random253Inverse(ina[pointer], pointer + 1) == PAD)
                     {
-                        num++;
+                        pointer++;
                     }
 
-                    if (num >= ina.GetLength(0))
+                    if (pointer >= ina.GetLength(0))
                     {
                         break;
                     }
                 }
 
-                if (ina[num] == LATCH_C40 && (num2 == E_C40 || num2 == E_TEXT))
+                if (ina[pointer] == LATCH_C40 && (encoding == E_C40 || encoding == E_TEXT))
                 {
-                    num3 = num2;
-                    num2 = E_ASCII;
-                    num++;
+                    lastEncoding = encoding;
+                    encoding = E_ASCII;
+                    pointer++;
                     continue;
                 }
 
-                if (ina[num] == LATCH_C40 && num2 != E_C40 && num2 != E_TEXT)
+                if (ina[pointer] == LATCH_C40 && encoding != E_C40 && encoding != E_TEXT)
                 {
-                    num3 = num2;
-                    num2 = E_C40;
-                    num++;
+                    lastEncoding = encoding;
+                    encoding = E_C40;
+                    pointer++;
                     continue;
                 }
 
-                if (ina[num] == LATCH_BASE256)
+                if (ina[pointer] == LATCH_BASE256)
                 {
-                    num3 = num2;
-                    num2 = E_BASE256;
-                    num++;
+                    lastEncoding = encoding;
+                    encoding = E_BASE256;
+                    pointer++;
                     continue;
                 }
 
-                if (ina[num] == LATCH_TEXT)
+                if (ina[pointer] == LATCH_TEXT)
                 {
-                    num3 = num2;
-                    num2 = E_TEXT;
-                    num++;
+                    lastEncoding = encoding;
+                    encoding = E_TEXT;
+                    pointer++;
                     continue;
                 }
 
-                if (ina[num] == LATCH_ANSI)
+                if (ina[pointer] == LATCH_ANSI)
                 {
                     throw new DecodeCWException("ANSI latch not supported");
                 }
 
-                if (ina[num] == LATCH_EDIFACT)
+                if (ina[pointer] == LATCH_EDIFACT)
                 {
                     throw new DecodeCWException("EDIFACT latch not supported");
                 }
 
-                if (ina[num] == UNLATCH)
+                if (ina[pointer] == UNLATCH)
                 {
-                    num2 = num3;
-                    num++;
+                    encoding = lastEncoding;
+                    pointer++;
                     continue;
                 }
 
-                inPointer[0] = num;
-                if (num2 == E_ASCII)
+                inPointer[0] = pointer;
+                if (encoding == E_ASCII)
                 {
                     decodeAscii(inPointer, ina, outPointer, outa, specialSymbols);
                 }
-                else if (num2 == E_TEXT)
+                else if (encoding == E_TEXT)
                 {
                     decodeC40(inPointer, ina, outPointer, outa, specialSymbols, textMode: true);
                     if (inPointer[0] == ina.GetLength(0) - 1)
                     {
-                        num2 = E_ASCII;
+                        encoding = E_ASCII;
                     }
                 }
-                else if (num2 == E_C40)
+                else if (encoding == E_C40)
                 {
                     decodeC40(inPointer, ina, outPointer, outa, specialSymbols, textMode: false);
                     if (inPointer[0] == ina.GetLength(0) - 1)
                     {
-                        num2 = E_ASCII;
+                        encoding = E_ASCII;
                     }
                 }
-                else if (num2 == E_BASE256)
+                else if (encoding == E_BASE256)
                 {
                     decodeBase256(inPointer, ina, outPointer, outa, specialSymbols);
-                    num2 = E_ASCII;
+                    encoding = E_ASCII;
                 }
 
-                num = inPointer[0];
+                pointer = inPointer[0];
             }
 
-            inPointer[0] = num;
+            inPointer[0] = pointer;
         }
 
         private void decodeAscii(int[] inPointer, int[] ina, int[] outPointer, int[] outa, string[] specialSymbols)
         {
-            int num = inPointer[0];
-            int num2 = outPointer[0];
-            while (num < ina.GetLength(0))
+            int pointer = inPointer[0];
+            int outIndex = outPointer[0];
+            while (pointer < ina.GetLength(0))
             {
-                if (ina[num] == READER_PROGRAMMING)
+                if (ina[pointer] == READER_PROGRAMMING)
                 {
-                    num++;
-                    outa[num2] = -1;
-                    specialSymbols[num2++] = "READER_PROGRAMMING";
+                    pointer++;
+                    outa[outIndex] = -1;
+                    specialSymbols[outIndex++] = "READER_PROGRAMMING";
                     continue;
                 }
 
-                if (ina[num] == MACRO5)
+                if (ina[pointer] == MACRO5)
                 {
-                    num++;
-                    outa[num2] = -1;
-                    specialSymbols[num2++] = "MACRO5";
+                    pointer++;
+                    outa[outIndex] = -1;
+                    specialSymbols[outIndex++] = "MACRO5";
                     continue;
                 }
 
-                if (ina[num] == MACRO6)
+                if (ina[pointer] == MACRO6)
                 {
-                    num++;
-                    outa[num2] = -1;
-                    specialSymbols[num2++] = "MACRO6";
+                    pointer++;
+                    outa[outIndex] = -1;
+                    specialSymbols[outIndex++] = "MACRO6";
                     continue;
                 }
 
-                if (ina[num] == FNC1)
+                if (ina[pointer] == FNC1)
                 {
-                    num++;
-                    outa[num2] = -1;
-                    specialSymbols[num2++] = "FNC1";
+                    pointer++;
+                    outa[outIndex] = -1;
+                    specialSymbols[outIndex++] = "FNC1";
                     continue;
                 }
 
-                if (ina[num] == STRUCTURED_APPEND)
+                if (ina[pointer] == STRUCTURED_APPEND)
                 {
-                    num++;
-                    if (num >= ina.GetLength(0))
+                    pointer++;
+                    if (pointer >= ina.GetLength(0))
                     {
                         throw new DecodeCWException("Counter after STRUCTURED_APPEND expected");
                     }
 
-                    int num3 = 3; // the sequence indicator and the two file identification codewords
-                    outa[num2] = -1;
-                    string text = "";
-                    for (int i = 0; i < num3; i++)
+                    int count = 3; // the sequence indicator and the two file identification codewords
+                    outa[outIndex] = -1;
+                    string value = "";
+                    for (int i = 0; i < count; i++)
                     {
-                        if (num >= ina.GetLength(0))
+                        if (pointer >= ina.GetLength(0))
                         {
                             throw new DecodeCWException("Codewords after STRUCTURED_APPEND expected");
                         }
 
-                        text += (char)ina[num];
-                        num++;
+                        value += (char)ina[pointer];
+                        pointer++;
                     }
 
-                    specialSymbols[num2++] = "STRUCTURED_APPEND: " + text;
+                    specialSymbols[outIndex++] = "STRUCTURED_APPEND: " + value;
                     continue;
                 }
 
-                if (ina[num] == ECI)
+                if (ina[pointer] == ECI)
                 {
-                    num++;
-                    if (num >= ina.GetLength(0))
+                    pointer++;
+                    if (pointer >= ina.GetLength(0))
                     {
                         throw new DecodeCWException("Counter after ECI expected");
                     }
 
-                    int num4 = ina[num] <= 127 ? 1 : (ina[num] <= 191 ? 2 : 3); // the ECI designator's codewords
-                    outa[num2] = -1;
-                    string text2 = "";
-                    for (int j = 0; j < num4; j++)
+                    int count = ina[pointer] <= 127 ? 1 : (ina[pointer] <= 191 ? 2 : 3); // the ECI designator's codewords
+                    outa[outIndex] = -1;
+                    string value = "";
+                    for (int j = 0; j < count; j++)
                     {
-                        if (num >= ina.GetLength(0))
+                        if (pointer >= ina.GetLength(0))
                         {
                             throw new DecodeCWException("Codewords after ECI expected");
                         }
 
-                        text2 += (char)ina[num];
-                        num++;
+                        value += (char)ina[pointer];
+                        pointer++;
                     }
 
-                    specialSymbols[num2++] = "ECI: " + text2;
+                    specialSymbols[outIndex++] = "ECI: " + value;
                     continue;
                 }
 
-                if (ina[num] == PAD)
+                if (ina[pointer] == PAD)
                 {
                     break;
                 }
 
-                if (ina[num] == LATCH_C40)
+                if (ina[pointer] == LATCH_C40)
                 {
                     break;
                 }
 
-                if (ina[num] == LATCH_BASE256)
+                if (ina[pointer] == LATCH_BASE256)
                 {
                     break;
                 }
 
-                if (ina[num] == LATCH_ANSI)
+                if (ina[pointer] == LATCH_ANSI)
                 {
                     break;
                 }
 
-                if (ina[num] == LATCH_EDIFACT)
+                if (ina[pointer] == LATCH_EDIFACT)
                 {
                     break;
                 }
 
-                if (ina[num] == LATCH_TEXT)
+                if (ina[pointer] == LATCH_TEXT)
                 {
                     break;
                 }
 
-                if (ina[num] == UNLATCH)
+                if (ina[pointer] == UNLATCH)
                 {
                     break;
                 }
 
-                if (ina[num] == SHIFT)
+                if (ina[pointer] == SHIFT)
                 {
-                    num++;
-                    if (num >= ina.GetLength(0))
+                    pointer++;
+                    if (pointer >= ina.GetLength(0))
                     {
                         throw new DecodeCWException("Codeword after SHIFT expected");
                     }
 
-                    outa[num2++] = ina[num] - 1 + 128;
-                    num++;
+                    outa[outIndex++] = ina[pointer] - 1 + 128;
+                    pointer++;
                 }
-                else if (ina[num] >= 130)
+                else if (ina[pointer] >= 130)
                 {
-                    int num5 = (int)Math.Floor((double)((ina[num] - 130) / 10)) + 48;
-                    int num6 = (ina[num] - 130) % 10 + 48;
-                    outa[num2++] = num5;
-                    outa[num2++] = num6;
-                    num++;
+                    int digit1 = (ina[pointer] - 130) / 10 + 48;
+                    int digit2 = (ina[pointer] - 130) % 10 + 48;
+                    outa[outIndex++] = digit1;
+                    outa[outIndex++] = digit2;
+                    pointer++;
                 }
                 else
                 {
-                    if (ina[num] > 128)
+                    if (ina[pointer] > 128)
                     {
-                        throw new DecodeCWException("Codeword not known: " + ina[num]);
+                        throw new DecodeCWException("Codeword not known: " + ina[pointer]);
                     }
 
-                    outa[num2++] = ina[num] - 1;
-                    num++;
+                    outa[outIndex++] = ina[pointer] - 1;
+                    pointer++;
                 }
             }
 
-            inPointer[0] = num;
-            outPointer[0] = num2;
+            inPointer[0] = pointer;
+            outPointer[0] = outIndex;
         }
 
         private int random255Inverse(int code, int position)
         {
-            int num = 149 * position % 255;
-            num++;
-            int num2 = code - num;
-            if (num2 >= 0)
+            int c1 = 149 * position % 255;
+            c1++;
+            int t = code - c1;
+            if (t >= 0)
             {
-                return num2;
+                return t;
             }
 
-            return num2 + 256;
+            return t + 256;
         }
 
         private int random253Inverse(int code, int position)
         {
-            int num = 149 * position % 253;
-            num++;
-            int num2 = code - num;
-            if (num2 >= 1)
+            int c2 = 149 * position % 253;
+            c2++;
+            int t = code - c2;
+            if (t >= 1)
             {
-                return num2;
+                return t;
             }
 
-            return num2 + 254;
+            return t + 254;
         }
 
         public static void main(string[] args)
         {
-            DatamatrixCWDecoder datamatrixCWDecoder = new DatamatrixCWDecoder();
+            DatamatrixCWDecoder decoder = new DatamatrixCWDecoder();
 
             int[] ina = new int[62]
             {
@@ -798,13 +798,13 @@ namespace SELTANIA.Vision.Barcode.Datamatrix
                 129, 6
             };
 
-            int[] array = new int[1] { 0 };
-            int[] array2 = new int[1] { 0 };
+            int[] inPointer = new int[1] { 0 };
+            int[] outPointer = new int[1] { 0 };
             int[] outa = new int[ina.GetLength(0) * 2];
-            string[] array3 = new string[outa.GetLength(0)];
+            string[] specialSymbols = new string[outa.GetLength(0)];
             try
             {
-                datamatrixCWDecoder.decode(array, ina, array2, outa, array3);
+                decoder.decode(inPointer, ina, outPointer, outa, specialSymbols);
             }
             catch (DecodeCWException ex)
             {

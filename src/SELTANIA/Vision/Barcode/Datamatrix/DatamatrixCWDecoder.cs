@@ -334,7 +334,7 @@ namespace SELTANIA.Vision.Barcode.Datamatrix
         private void decodeC40(int[] inPointer, int[] ina, int[] outPointer, int[] outa, String[] specialSymbols, bool textMode)
         {
             int pointer = inPointer[0];
-            int outPointer1 = outPointer[0];
+            int outIndex = outPointer[0];
             int[] numbers = new int[(int)Math.Ceiling(ina.GetLength(0) * 1.5)];
             int len = 0;
             int i = pointer;
@@ -364,88 +364,88 @@ namespace SELTANIA.Vision.Barcode.Datamatrix
                     if ((i <= ina.GetLength(0) - 1) && remHalfLetter)
                     {
                         inPointer[0] = i + 1;
-                        int[] h = new int[1];
-                        int[] j = new int[1];
-                        decodeAscii(inPointer, ina, h, j, null);
-                        numbers[len++] = j[0];
+                        int[] asciiPointer = new int[1];
+                        int[] asciiValue = new int[1];
+                        decodeAscii(inPointer, ina, asciiPointer, asciiValue, null);
+                        numbers[len++] = asciiValue[0];
                     }
                     break;
                 }
                 if (i < ina.GetLength(0) - 1)
                 {
-                    int c = ina[i++];
-                    int c2 = ina[i];
-                    int c1 = c * 256 + c2;
-                    c1--;
-                    int c1_3 = (int)Math.Floor((double)(c1 / 1600));
-                    int c1_2 = (int)Math.Floor((double)(((c1 % 1600) / 40)));
-                    int c1_1 = (int)Math.Floor((double)(c1 % 40));
-                    numbers[len++] = c1_3;
-                    numbers[len++] = c1_2;
+                    int cw1 = ina[i++];
+                    int cw2 = ina[i];
+                    int value = cw1 * 256 + cw2;
+                    value--;
+                    int value1 = value / 1600;
+                    int value2 = (value % 1600) / 40;
+                    int value3 = value % 40;
+                    numbers[len++] = value1;
+                    numbers[len++] = value2;
                     // a Shift 1 in the third place pads only the last triplet
-                    if (c1_1 != C40_PAD || (i < ina.GetLength(0) - 2 && ina[i + 1] != UNLATCH))
-                        numbers[len++] = c1_1;
+                    if (value3 != C40_PAD || (i < ina.GetLength(0) - 2 && ina[i + 1] != UNLATCH))
+                        numbers[len++] = value3;
                 }
 
             }
 
 
 
-            int[] i1 = new int[1];
-            i1[0] = 0;
+            int[] numberPointer = new int[1];
+            numberPointer[0] = 0;
             // a shift left without its value at the end of the segment is dropped
-            while (i1[0] < len && !(i1[0] == len - 1 && numbers[i1[0]] <= 2))
+            while (numberPointer[0] < len && !(numberPointer[0] == len - 1 && numbers[numberPointer[0]] <= 2))
             {
-                int number = getNextCharFromC40(numbers, i1);
+                int number = getNextCharFromC40(numbers, numberPointer);
                 if (number == -1)
-                    throw new DecodeCWException("Could not decode C40 value " + numbers[i1[0]]);
+                    throw new DecodeCWException("Could not decode C40 value " + numbers[numberPointer[0]]);
                 if (textMode)
                 {
                     //c40 code 3 are lowercase - ctext code 0 would be capital
-                    char f = (char)number;
-                    string fs = f + "";
-                    if (f >= 'a' && f <= 'z')
-                        fs = fs.ToUpper();
-                    if (f >= 'A' && f <= 'Z')
-                        fs = fs.ToLower();
+                    char letter = (char)number;
+                    string text = letter + "";
+                    if (letter >= 'a' && letter <= 'z')
+                        text = text.ToUpper();
+                    if (letter >= 'A' && letter <= 'Z')
+                        text = text.ToLower();
 
-                    number = fs[0];
+                    number = text[0];
                 }
 
-                outa[outPointer1++] = number;
+                outa[outIndex++] = number;
             }
             inPointer[0] = i;
-            outPointer[0] = outPointer1;
+            outPointer[0] = outIndex;
 
 
         }
 
-        private int getNextCharFromC40(int[] ina, int[] inPointer)
+        private int getNextCharFromC40(int[] numbers, int[] inPointer)
         {
             int length = 1;
             int pointer = inPointer[0];
-            if (ina[pointer] <= 2 && pointer + 1 < ina.GetLength(0))
+            if (numbers[pointer] <= 2 && pointer + 1 < numbers.GetLength(0))
                 length = 2;
-            if (ina[pointer] == 1)
+            if (numbers[pointer] == 1)
             {
-                if (pointer + 2 < ina.GetLength(0))
-                    if (ina[pointer + 1] == 30)
+                if (pointer + 2 < numbers.GetLength(0))
+                    if (numbers[pointer + 1] == 30)
                     {
                         length = 3;
-                        if (pointer + 3 < ina.GetLength(0))
-                            if (ina[pointer + 2] <= 2)
+                        if (pointer + 3 < numbers.GetLength(0))
+                            if (numbers[pointer + 2] <= 2)
                                 length = 4;
                     }
             }
-            for (int o = 0; o < C40Codes.GetLength(0); o++)
+            for (int code = 0; code < C40Codes.GetLength(0); code++)
             {
-                int[] ina2 = C40Codes[o];
-                if (ina2.GetLength(0) == length)
+                int[] c40Values = C40Codes[code];
+                if (c40Values.GetLength(0) == length)
                 {
                     bool found = true;
                     for (int i = 0; i < length; i++)
                     {
-                        if (ina2[i] != ina[pointer + i])
+                        if (c40Values[i] != numbers[pointer + i])
                         {
                             found = false;
                             break;
@@ -455,7 +455,7 @@ namespace SELTANIA.Vision.Barcode.Datamatrix
                     {
 
                         inPointer[0] = pointer + length;
-                        return o;
+                        return code;
                     }
                 }
             }
@@ -553,39 +553,39 @@ namespace SELTANIA.Vision.Barcode.Datamatrix
         private void decodeAscii(int[] inPointer, int[] ina, int[] outPointer, int[] outa, String[] specialSymbols)
         {
             int pointer = inPointer[0];
-            int outPointer2 = outPointer[0];
+            int outIndex = outPointer[0];
             while (pointer < ina.GetLength(0))
             {
                 if (ina[pointer] == READER_PROGRAMMING)
                 {
                     pointer++;
-                    outa[outPointer2] = -1;
-                    specialSymbols[outPointer2] = "READER_PROGRAMMING";
-                    outPointer2++;
+                    outa[outIndex] = -1;
+                    specialSymbols[outIndex] = "READER_PROGRAMMING";
+                    outIndex++;
                     continue;
                 }
                 else if (ina[pointer] == MACRO5)
                 {
                     pointer++;
-                    outa[outPointer2] = -1;
-                    specialSymbols[outPointer2] = "MACRO5";
-                    outPointer2++;
+                    outa[outIndex] = -1;
+                    specialSymbols[outIndex] = "MACRO5";
+                    outIndex++;
                     continue;
                 }
                 else if (ina[pointer] == MACRO6)
                 {
                     pointer++;
-                    outa[outPointer2] = -1;
-                    specialSymbols[outPointer2] = "MACRO6";
-                    outPointer2++;
+                    outa[outIndex] = -1;
+                    specialSymbols[outIndex] = "MACRO6";
+                    outIndex++;
                     continue;
                 }
                 else if (ina[pointer] == FNC1)
                 {
                     pointer++;
-                    outa[outPointer2] = -1;
-                    specialSymbols[outPointer2] = "FNC1";
-                    outPointer2++;
+                    outa[outIndex] = -1;
+                    specialSymbols[outIndex] = "FNC1";
+                    outIndex++;
                     continue;
                 }
                 else if (ina[pointer] == STRUCTURED_APPEND)
@@ -594,7 +594,7 @@ namespace SELTANIA.Vision.Barcode.Datamatrix
                     if (!(pointer < ina.GetLength(0)))
                         throw new DecodeCWException("Counter after STRUCTURED_APPEND expected");
                     int count = 3; // the sequence indicator and the two file identification codewords
-                    outa[outPointer2] = -1;
+                    outa[outIndex] = -1;
                     string value = "";
                     for (int i = 0; i < count; i++)
                     {
@@ -603,8 +603,8 @@ namespace SELTANIA.Vision.Barcode.Datamatrix
                         value += (char)ina[pointer];
                         pointer++;
                     }
-                    specialSymbols[outPointer2] = "STRUCTURED_APPEND: " + value;
-                    outPointer2++;
+                    specialSymbols[outIndex] = "STRUCTURED_APPEND: " + value;
+                    outIndex++;
                     continue;
                 }
                 else if (ina[pointer] == ECI)
@@ -613,7 +613,7 @@ namespace SELTANIA.Vision.Barcode.Datamatrix
                     if (!(pointer < ina.GetLength(0)))
                         throw new DecodeCWException("Counter after ECI expected");
                     int count = ina[pointer] <= 127 ? 1 : (ina[pointer] <= 191 ? 2 : 3); // the ECI designator's codewords
-                    outa[outPointer2] = -1;
+                    outa[outIndex] = -1;
                     string value = "";
                     for (int i = 0; i < count; i++)
                     {
@@ -622,8 +622,8 @@ namespace SELTANIA.Vision.Barcode.Datamatrix
                         value += (char)ina[pointer];
                         pointer++;
                     }
-                    specialSymbols[outPointer2] = "ECI: " + value;
-                    outPointer2++;
+                    specialSymbols[outIndex] = "ECI: " + value;
+                    outIndex++;
                     continue;
                 }
                 else if (ina[pointer] == PAD)
@@ -660,7 +660,7 @@ namespace SELTANIA.Vision.Barcode.Datamatrix
                     pointer++;
                     if (!(pointer < ina.GetLength(0)))
                         throw new DecodeCWException("Codeword after SHIFT expected");
-                    outa[outPointer2++] = ina[pointer] - 1 + 128;
+                    outa[outIndex++] = ina[pointer] - 1 + 128;
                     pointer++;
                     continue;
                 }
@@ -668,17 +668,17 @@ namespace SELTANIA.Vision.Barcode.Datamatrix
                 {
                     if (ina[pointer] >= 130)
                     {
-                        int k1 = (int)Math.Floor((double)((ina[pointer] - 130) / 10)) + 48;
-                        int k2 = (ina[pointer] - 130) % 10 + 48;
+                        int digit1 = (ina[pointer] - 130) / 10 + 48;
+                        int digit2 = (ina[pointer] - 130) % 10 + 48;
 
-                        outa[outPointer2++] = k1;
-                        outa[outPointer2++] = k2;
+                        outa[outIndex++] = digit1;
+                        outa[outIndex++] = digit2;
                         pointer++;
                         continue;
                     }
                     else if (ina[pointer] <= 128)
                     {
-                        outa[outPointer2++] = ina[pointer] - 1;
+                        outa[outIndex++] = ina[pointer] - 1;
                         pointer++;
                         continue;
                     }
@@ -688,7 +688,7 @@ namespace SELTANIA.Vision.Barcode.Datamatrix
 
             }
             inPointer[0] = pointer;
-            outPointer[0] = outPointer2;
+            outPointer[0] = outIndex;
         }
 
         private int random255Inverse(int code, int position)
@@ -711,16 +711,16 @@ namespace SELTANIA.Vision.Barcode.Datamatrix
 
         public static void main(string[] args)
         {
-            DatamatrixCWDecoder d = new DatamatrixCWDecoder();
+            DatamatrixCWDecoder decoder = new DatamatrixCWDecoder();
             int[] ina = new int[] { 230, 89, 238, 128, 88, 133, 225, 153, 174, 254, 239, 15, 123, 30, 102, 109, 39, 155, 18, 134, 129, 254, 231, 32, 7, 153, 43, 5, 154, 204, 198, 103, 52, 201, 95, 83, 233, 128, 239, 196, 86, 237, 132, 26, 177, 71, 234, 113, 21, 101, 116, 101, 104, 142, 164, 187, 164, 164, 164, 164, 129, 6 };
 
-            int[] pos = new int[] { 0 };
-            int[] pos2 = new int[] { 0 };
+            int[] inPointer = new int[] { 0 };
+            int[] outPointer = new int[] { 0 };
             int[] outa = new int[ina.GetLength(0) * 2];
             String[] specialSymbols = new string[outa.GetLength(0)];
             try
             {
-                d.decode(pos, ina, pos2, outa, specialSymbols);
+                decoder.decode(inPointer, ina, outPointer, outa, specialSymbols);
 
             }
             catch (DecodeCWException e)
