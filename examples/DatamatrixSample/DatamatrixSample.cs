@@ -40,10 +40,10 @@ public class DatamatrixSample {
 
     public void scanImage(String file) {
         Bitmap image = (Bitmap)loadImage(dir + file);
-        DatamatrixReader dmir = new DatamatrixReader();
+        DatamatrixReader reader = new DatamatrixReader();
         Console.WriteLine("Start " + DateTime.Now);
 	RImage rImage = new RImage(image);
-        DatamatrixData[] data = dmir.read(rImage);
+        DatamatrixData[] data = reader.read(rImage);
 	rImage = null;
 	image = null;
         Console.WriteLine("End " + DateTime.Now);

@@ -3,7 +3,7 @@ using System.Drawing;
 
 namespace SELTANIA.Vision
 {
-    #region LessImage
+    #region RImage
     public class RImage
     {
 
@@ -24,18 +24,18 @@ namespace SELTANIA.Vision
             System.Drawing.Imaging.BitmapData bmd;
             Rectangle rect = new Rectangle(0, 0, width, height);
             bmd = im.LockBits(rect, System.Drawing.Imaging.ImageLockMode.ReadOnly, im.PixelFormat);
-            int ptr = 3;
+            int bytesPerPixel = 3;
             if (im.PixelFormat == System.Drawing.Imaging.PixelFormat.Format32bppArgb)
-                ptr = 4;
+                bytesPerPixel = 4;
             for (int i = 0; i < width - 1; i++)
             {
                 for (int j = 0; j < height - 1; j++)
                 {
                     try
                     {
-                        int r = System.Runtime.InteropServices.Marshal.ReadInt32(bmd.Scan0, bmd.Stride * j + i * ptr + 2) & 0xff;
-                        int g = System.Runtime.InteropServices.Marshal.ReadInt32(bmd.Scan0, bmd.Stride * j + i * ptr + 1) & 0xff;
-                        int b = System.Runtime.InteropServices.Marshal.ReadInt32(bmd.Scan0, bmd.Stride * j + i * ptr) & 0xff;
+                        int r = System.Runtime.InteropServices.Marshal.ReadInt32(bmd.Scan0, bmd.Stride * j + i * bytesPerPixel + 2) & 0xff;
+                        int g = System.Runtime.InteropServices.Marshal.ReadInt32(bmd.Scan0, bmd.Stride * j + i * bytesPerPixel + 1) & 0xff;
+                        int b = System.Runtime.InteropServices.Marshal.ReadInt32(bmd.Scan0, bmd.Stride * j + i * bytesPerPixel) & 0xff;
                         bmp[i, j] = (r << 16) + (g << 8) + b;
                     }
                     catch (Exception e)

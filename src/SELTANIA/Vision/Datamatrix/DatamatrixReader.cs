@@ -336,7 +336,7 @@ namespace SELTANIA.Vision.Datamatrix
 
 			peakLine = Line.createLine(new RPoint(peakLine.x1, peakLine.y1), peakLine.getIntersect(perpValleyLine));
 
-			Line originalPeakLine2 = peakLine;
+			Line originalPeakLine = peakLine;
 			if ((peakPos == valleyPos - m) && midLineCannotPeak) m++;
 
 			
@@ -349,7 +349,7 @@ namespace SELTANIA.Vision.Datamatrix
 				midLine = Line.createLine(new RPoint(midLine.x1, midLine.y1), midLine.getIntersect(perpValleyLine));
 			}
 			else
-				midLine = originalPeakLine2;
+				midLine = originalPeakLine;
 			
 			valleyLine = Line.createLine(new RPoint(valleyLine.x1, valleyLine.y1), peakLine.getIntersect(perpValleyLine));
 
