@@ -45,6 +45,7 @@ public class DatamatrixSample {
 	RImage rImage = new RImage(image);
         DatamatrixData[] data = reader.read(rImage);
 	rImage = null;
+	image.Dispose();
 	image = null;
         Console.WriteLine("End " + DateTime.Now);
         if (data.GetLength(0) == 0) Console.WriteLine("*** NO BARCODE FOUND ***");
@@ -61,6 +62,7 @@ public class DatamatrixSample {
         Graphics g = Graphics.FromImage(sb);
 	g.DrawImage(myBitmap, 0, 0, myBitmap.Width, myBitmap.Height);
 	g.Dispose();
+	myBitmap.Dispose();
         return sb;
       }
 }

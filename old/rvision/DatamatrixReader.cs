@@ -155,6 +155,7 @@ public class DatamatrixReader
 		System.Drawing.Graphics graph               = System.Drawing.Graphics.FromImage(image);
 		graph.DrawImage(pimage,0,0,pimage.Width,pimage.Height);
 		graph.Dispose();
+		pimage.Dispose();
 		return image;
 	}
 

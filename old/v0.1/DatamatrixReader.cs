@@ -181,6 +181,7 @@ namespace SELTANIA.Vision.Datamatrix
             System.Drawing.Graphics g = System.Drawing.Graphics.FromImage(bitmap);
             g.DrawImage(_image, 0, 0, _image.Width, _image.Height);
             g.Dispose();
+            _image.Dispose();
 
 			return bitmap;
 		}

@@ -204,6 +204,7 @@ namespace SELTANIA.Vision.Datamatrix
             System.Drawing.Graphics g = System.Drawing.Graphics.FromImage(bmp);
             g.DrawImage(img, 0, 0, img.Width, img.Height);
             g.Dispose();
+            img.Dispose();
             return bmp;
 		}
 

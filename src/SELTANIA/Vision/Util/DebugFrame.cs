@@ -60,6 +60,7 @@ namespace SELTANIA.Vision.Util
             form.Controls.Add(box);
             form.ShowDialog();
             form.Dispose();
+            bmp.Dispose();
         }
     }
 }
