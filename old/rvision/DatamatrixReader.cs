@@ -267,7 +267,7 @@ static int VALLEY = 1;
 			midLine                                   = arrayLines[valleyPos-modulesInPeak];
 			midLine                                   = Line.createLine(new RPoint(midLine.x1, midLine.y1), midLine.getIntersect(perpValleyLine)); // Adjust length to the valleyline calculated
 		}
-		valleyLine                                    = Line.createLine(new RPoint(valleyLine.x1, valleyLine.y1), peakLine.getIntersect(perpValleyLine));
+		valleyLine                                    = Line.createLine(new RPoint(valleyLine.x1, valleyLine.y1), valleyLine.getIntersect(perpValleyLine));
 
 		if (debug)DebugFrame.defaultInstance.show(rimage, peakLine, "peakLine");
 		if (debug)DebugFrame.defaultInstance.show(rimage, midLine, "midLine");

@@ -318,7 +318,7 @@ namespace SELTANIA.Vision.Datamatrix
 				midLine = Line.createLine(new RPoint(midLine.x1, midLine.y1), midLine.getIntersect(perpValleyLine));
 			}
 			
-			valleyLine = Line.createLine(new RPoint(valleyLine.x1, valleyLine.y1), peakLine.getIntersect(perpValleyLine));
+			valleyLine = Line.createLine(new RPoint(valleyLine.x1, valleyLine.y1), valleyLine.getIntersect(perpValleyLine));
 			
 			if (debug)
 				DebugFrame.defaultInstance.show(rimage, peakLine, "peakLine");

@@ -352,7 +352,7 @@ namespace SELTANIA.Vision.Datamatrix
 			else
 				midLine = originalPeakLine;
 			
-			valleyLine = Line.createLine(new RPoint(valleyLine.x1, valleyLine.y1), peakLine.getIntersect(perpValleyLine));
+			valleyLine = Line.createLine(new RPoint(valleyLine.x1, valleyLine.y1), valleyLine.getIntersect(perpValleyLine));
 
 			if (debug) DebugFrame.defaultInstance.show(rimage, peakLine, "peakLine");
 			if (debug) DebugFrame.defaultInstance.show(rimage, midLine, "midLine");
