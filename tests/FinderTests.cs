@@ -31,10 +31,11 @@ public class FinderTests
             {
                 image.setPixel(row + 10, col + 10, RImage.FOREGROUND); // inside
                 image.setPixel(row, col + 25, RImage.FOREGROUND);      // on the border
+                image.setPixel(row + 15, Math.Min(col + 30, 38), RImage.FOREGROUND); // one pixel short of the right border
             }
         PAVectorizer v = new PAVectorizer();
-        Assert.Equal(1, v.vectorize(image, false, false).getObjects().size());
-        Assert.Equal(2, v.vectorize(image, false, true).getObjects().size());
+        Assert.Equal(2, v.vectorize(image, false, false).getObjects().size());
+        Assert.Equal(3, v.vectorize(image, false, true).getObjects().size());
         // the background is one object that touches the border
         Assert.Equal(0, v.vectorize(image, true, false).getObjects().size());
         Assert.Equal(1, v.vectorize(image, true, true).getObjects().size());

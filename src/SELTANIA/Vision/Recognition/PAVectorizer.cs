@@ -36,7 +36,7 @@ namespace SELTANIA.Vision.Recognition
                         obj.minY = Math.Min(obj.minY, (int)p.y);
                         obj.maxY = Math.Max(obj.maxY, (int)p.y);
                     }
-                    bool onBorder = obj.minX == 0 || obj.minY == 0 || obj.maxX >= image.getWidth() - 2 || obj.maxY >= image.getHeight() - 2;
+                    bool onBorder = obj.minX == 0 || obj.minY == 0 || obj.maxX == image.getWidth() - 1 || obj.maxY == image.getHeight() - 1;
                     if (area >= minArea && area <= maxArea && (keepBorderObjects || !onBorder))
                         objects.Add(obj);
                 }
