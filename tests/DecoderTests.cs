@@ -33,6 +33,8 @@ public class DecoderTests
     [InlineData(new int[] { 239, 12, 184, 21, 65 }, "Ab c")]
     [InlineData(new int[] { 239, 12, 171, 44, 18, 13, 235, 79 }, "AGAIN")]
     [InlineData(new int[] { 231, 46, 9, 192, 129 }, "Hi")]
+    // Base 256 length 0: the bytes go on to the end of the symbol
+    [InlineData(new int[] { 231, 44, 9, 192 }, "Hi")]
     public void DecodeFollowsTheLatches(int[] codewords, string expected)
     {
         Assert.Equal(expected, decode(codewords, new string[codewords.Length * 2]));

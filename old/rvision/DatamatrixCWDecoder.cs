@@ -302,6 +302,7 @@ namespace SELTANIA.Vision.Barcode.Datamatrix
             if (r < 250)
             {
                 count = r;
+                if (r == 0) count = ina.GetLength(0) - inPointer[0] - 1; // 0: the field goes on to the end of the symbol
             }
             else
             {
