@@ -35,6 +35,9 @@ public class DecoderTests
     [InlineData(new int[] { 231, 46, 9, 192, 129 }, "Hi")]
     // Base 256 length 0: the bytes go on to the end of the symbol
     [InlineData(new int[] { 231, 44, 9, 192 }, "Hi")]
+    // a shift left before UNLATCH, its letter in ASCII: "Hello World" and "ABC\xc3\x84" of dmtxwrite -e c
+    [InlineData(new int[] { 230, 131, 150, 14, 99, 75, 96, 24, 99, 94, 35, 14, 99, 254, 101, 129 }, "Hello World")]
+    [InlineData(new int[] { 230, 89, 233, 11, 1, 10, 241, 254, 235, 5, 129 }, "ABC\u00c3\u0084")]
     public void DecodeFollowsTheLatches(int[] codewords, string expected)
     {
         Assert.Equal(expected, decode(codewords, new string[codewords.Length * 2]));

@@ -364,11 +364,7 @@ namespace SELTANIA.Vision.Barcode.Datamatrix
                     }
                     if ((i <= ina.GetLength(0) - 1) && remHalfLetter)
                     {
-                        inPointer[0] = i + 1;
-                        int[] asciiPointer = new int[1];
-                        int[] asciiValue = new int[1];
-                        decodeAscii(inPointer, ina, asciiPointer, asciiValue, null);
-                        numbers[len++] = asciiValue[0];
+                        // the half letter is dropped below: its letter follows UNLATCH in ASCII, where decode reads it
                     }
                     break;
                 }
@@ -398,6 +394,8 @@ namespace SELTANIA.Vision.Barcode.Datamatrix
             while (numberPointer[0] < len && !(numberPointer[0] == len - 1 && numbers[numberPointer[0]] <= 2))
             {
                 int number = getNextCharFromC40(numbers, numberPointer);
+                if (numberPointer[0] > len)
+                    break; // a half letter, its value not in this segment
                 if (number == -1)
                     throw new DecodeCWException("Could not decode C40 value " + numbers[numberPointer[0]]);
                 if (textMode)
