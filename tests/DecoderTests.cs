@@ -38,6 +38,9 @@ public class DecoderTests
     // a shift left before UNLATCH, its letter in ASCII: "Hello World" and "ABC\xc3\x84" of dmtxwrite -e c
     [InlineData(new int[] { 230, 131, 150, 14, 99, 75, 96, 24, 99, 94, 35, 14, 99, 254, 101, 129 }, "Hello World")]
     [InlineData(new int[] { 230, 89, 233, 11, 1, 10, 241, 254, 235, 5, 129 }, "ABC\u00c3\u0084")]
+    // the first codeword after a latch is data even where it is 230 or 129
+    [InlineData(new int[] { 239, 230, 197, 8, 91, 233, 139, 185, 59, 8, 89, 254, 112, 110, 129 }, "www.example.com")]
+    [InlineData(new int[] { 230, 129, 31, 141, 105 }, "GMAIL")]
     public void DecodeFollowsTheLatches(int[] codewords, string expected)
     {
         Assert.Equal(expected, decode(codewords, new string[codewords.Length * 2]));

@@ -297,6 +297,11 @@ namespace SELTANIA.Vision.Barcode.Datamatrix
         };
         public void decodeBase256(int[] inPointer, int[] ina, int[] outPointer, int[] outa, string[] specialSymbols)
         {
+            if (inPointer[0] >= ina.GetLength(0))
+            {
+                throw new DecodeCWException("Length after BASE256 latch expected");
+            }
+
             int r = random255Inverse(ina[inPointer[0]], inPointer[0] + 1);
             int count = 0;
             if (r < 250)
@@ -387,11 +392,6 @@ namespace SELTANIA.Vision.Barcode.Datamatrix
                         }
                     }
 
-                    break;
-                }
-
-                if (ina[i] == LATCH_C40)
-                {
                     break;
                 }
 
@@ -530,42 +530,35 @@ namespace SELTANIA.Vision.Barcode.Datamatrix
                     lastEncoding = encoding;
                     encoding = E_C40;
                     pointer++;
-                    continue;
                 }
-
-                if (ina[pointer] == LATCH_BASE256)
+                else if (ina[pointer] == LATCH_BASE256)
                 {
                     lastEncoding = encoding;
                     encoding = E_BASE256;
                     pointer++;
-                    continue;
                 }
-
-                if (ina[pointer] == LATCH_TEXT)
+                else if (ina[pointer] == LATCH_TEXT)
                 {
                     lastEncoding = encoding;
                     encoding = E_TEXT;
                     pointer++;
-                    continue;
                 }
-
-                if (ina[pointer] == LATCH_ANSI)
+                else if (ina[pointer] == LATCH_ANSI)
                 {
                     throw new DecodeCWException("ANSI latch not supported");
                 }
-
-                if (ina[pointer] == LATCH_EDIFACT)
+                else if (ina[pointer] == LATCH_EDIFACT)
                 {
                     throw new DecodeCWException("EDIFACT latch not supported");
                 }
-
-                if (ina[pointer] == UNLATCH)
+                else if (ina[pointer] == UNLATCH)
                 {
                     encoding = lastEncoding;
                     pointer++;
                     continue;
                 }
 
+                // after a latch the next codeword is the segment's own, whatever its value
                 inPointer[0] = pointer;
                 if (encoding == E_ASCII)
                 {

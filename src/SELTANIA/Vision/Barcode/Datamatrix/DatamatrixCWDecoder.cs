@@ -494,19 +494,16 @@ namespace SELTANIA.Vision.Barcode.Datamatrix
                 {
                     lastEncoding = encoding;
                     encoding = E_C40; pointer++;
-                    continue;
                 }
                 else if (ina[pointer] == LATCH_BASE256)
                 {
                     lastEncoding = encoding;
                     encoding = E_BASE256; pointer++;
-                    continue;
                 }
                 else if (ina[pointer] == LATCH_TEXT)
                 {
                     lastEncoding = encoding;
                     encoding = E_TEXT; pointer++;
-                    continue;
                 }
                 else if (ina[pointer] == LATCH_ANSI)
                 {
@@ -521,6 +518,7 @@ namespace SELTANIA.Vision.Barcode.Datamatrix
                     encoding = lastEncoding; pointer++;
                     continue;
                 }
+                // after a latch the next codeword is the segment's own, whatever its value
                 inPointer[0] = pointer;
                 if (encoding == E_ASCII)
                     this.decodeAscii(inPointer, ina, outPointer, outa, specialSymbols);
