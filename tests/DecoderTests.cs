@@ -41,6 +41,8 @@ public class DecoderTests
     // the first codeword after a latch is data even where it is 230 or 129
     [InlineData(new int[] { 239, 230, 197, 8, 91, 233, 139, 185, 59, 8, 89, 254, 112, 110, 129 }, "www.example.com")]
     [InlineData(new int[] { 230, 129, 31, 141, 105 }, "GMAIL")]
+    // Text swaps the case of upper shifted letters too
+    [InlineData(new int[] { 239, 87, 199, 13, 33 }, "a\u00c4")]
     public void DecodeFollowsTheLatches(int[] codewords, string expected)
     {
         Assert.Equal(expected, decode(codewords, new string[codewords.Length * 2]));

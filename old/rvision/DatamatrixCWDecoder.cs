@@ -431,7 +431,7 @@ namespace SELTANIA.Vision.Barcode.Datamatrix
 
                 if (textMode)
                 {
-                    char letter = (char)number;
+                    char letter = (char)(number % 128); // an upper shifted letter swaps its case too
                     string text = "" + letter;
                     if (letter >= 'a' && letter <= 'z')
                     {
@@ -443,7 +443,7 @@ namespace SELTANIA.Vision.Barcode.Datamatrix
                         text = text.ToLower();
                     }
 
-                    number = text[0];
+                    number = text[0] + number / 128 * 128;
                 }
 
                 outa[outIndex++] = number;

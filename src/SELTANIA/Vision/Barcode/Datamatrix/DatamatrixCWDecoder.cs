@@ -401,14 +401,14 @@ namespace SELTANIA.Vision.Barcode.Datamatrix
                 if (textMode)
                 {
                     //c40 code 3 are lowercase - ctext code 0 would be capital
-                    char letter = (char)number;
+                    char letter = (char)(number % 128); // an upper shifted letter swaps its case too
                     string text = letter + "";
                     if (letter >= 'a' && letter <= 'z')
                         text = text.ToUpper();
                     if (letter >= 'A' && letter <= 'Z')
                         text = text.ToLower();
 
-                    number = text[0];
+                    number = text[0] + number / 128 * 128;
                 }
 
                 outa[outIndex++] = number;
